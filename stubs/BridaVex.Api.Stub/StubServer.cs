@@ -1,0 +1,21 @@
+// Stand-in for the local BridaVex API server and the licence servers; not part of the product.
+using System.Text.Json;
+
+namespace BridaVex.Api.Stub;
+
+public static partial class StubServer
+{
+    /// <summary>Builds the server; it listens where --urls says (tests pass http://127.0.0.1:0).</summary>
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.ClearProviders();
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase);
+        builder.Services.AddSingleton(new Store(Path.Combine(AppContext.BaseDirectory, "seed.json")));
+        var app = builder.Build();
+
+        app.MapGet("/health", () => new { ok = true, databaseStatus = "in-memory", databaseError = (string?)null });
+        MapLicensing(app);
+        return app;
+    }
+}
