@@ -13,9 +13,18 @@ public static partial class StubServer
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase);
         builder.Services.AddSingleton(new Store(Path.Combine(AppContext.BaseDirectory, "seed.json")));
         var app = builder.Build();
+        // One request at a time: the in-memory store needs no other guard.
+        var gate = new SemaphoreSlim(1, 1);
+        app.Use(async (context, next) =>
+        {
+            await gate.WaitAsync();
+            try { await next(); }
+            finally { gate.Release(); }
+        });
 
         app.MapGet("/health", () => new { ok = true, databaseStatus = "in-memory", databaseError = (string?)null });
         MapLicensing(app);
+        MapCore(app);
         return app;
     }
 }
