@@ -33,6 +33,10 @@ public static partial class StubServer
                 ? Results.Ok(new ApiMessage { Message = "ok" })
                 : Error(401, "Oturum geçersiz."));
 
+        // No newer build is known here: the latest version is the one the client runs.
+        app.MapGet("/api/v1/app-updates/latest", (string? app, string? current) =>
+            new { latestVersion = current, downloadUrl = (string?)null });
+
         app.MapGet("/api/v1/items", (string? search, int? take, Store db) =>
         {
             var q = (search ?? "").Trim();

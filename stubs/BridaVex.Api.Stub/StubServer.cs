@@ -25,6 +25,7 @@ public static partial class StubServer
         app.MapGet("/health", () => new { ok = true, databaseStatus = "in-memory", databaseError = (string?)null });
         MapLicensing(app);
         MapCore(app);
+        MapReports(app);
         return app;
     }
 }
