@@ -60,6 +60,12 @@ public static partial class StubServer
         });
         app.MapGet("/api/v1/cash-registers", (bool? active, Store db) =>
             db.CashRegisters.Where(c => active != true || c.IsActive).ToList());
+        // A device attached to a cash register shows that register's name.
+        app.MapGet("/api/v1/fiscal-devices", (Store db) => db.FiscalDevices.Select(d =>
+        {
+            d.CashRegisterName = db.CashRegisters.FirstOrDefault(c => c.FiscalDevice?.Id == d.Id)?.Name;
+            return d;
+        }).ToList());
         app.MapGet("/api/v1/parties", (string? search, Store db) =>
         {
             var q = (search ?? "").Trim();

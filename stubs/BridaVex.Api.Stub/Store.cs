@@ -19,6 +19,7 @@ public sealed partial class Store
         Seed = JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject();
         Items = SeedList<ItemDto>("items");
         CashRegisters = SeedList<CashRegisterDto>("cashRegisters");
+        FiscalDevices = SeedList<FiscalDeviceDto>("fiscalDevices");
         foreach (var row in SeedList<JsonObject>("openingStock"))
         {
             var variantId = (string)row["itemVariantId"]!;
@@ -30,6 +31,7 @@ public sealed partial class Store
     public JsonObject Seed { get; }
     public List<ItemDto> Items { get; }
     public List<CashRegisterDto> CashRegisters { get; }
+    public List<FiscalDeviceDto> FiscalDevices { get; }
     public List<PartyDto> Parties { get; } = new();
     public List<DocumentDto> Documents { get; } = new();
     /// <summary>Balance per item and variant ("itemId|variantId").</summary>

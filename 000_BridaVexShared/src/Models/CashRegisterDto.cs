@@ -12,5 +12,8 @@ public sealed class FiscalDeviceDto
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
+    public string? Model { get; set; }
+    public string? SerialNumber { get; set; }
+    public string? CashRegisterName { get; set; }
     public bool IsActive { get; set; }
 }

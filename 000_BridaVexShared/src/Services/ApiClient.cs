@@ -77,6 +77,9 @@ public sealed partial class ApiClient : IDisposable
     public Task<List<CashRegisterDto>> GetCashRegistersAsync(bool active) =>
         GetAsync<List<CashRegisterDto>>($"/api/v1/cash-registers?active={active}");
 
+    public Task<List<FiscalDeviceDto>> GetFiscalDevicesAsync() =>
+        GetAsync<List<FiscalDeviceDto>>("/api/v1/fiscal-devices");
+
     public Task<List<PartyDto>> GetPartiesAsync(string search) =>
         GetAsync<List<PartyDto>>("/api/v1/parties?search=" + Uri.EscapeDataString(search ?? ""));
 

@@ -36,6 +36,7 @@ public sealed class MainViewModel : ViewModelBase
         _heartbeat = new SessionHeartbeatService(_api);
         LoginVm = new LoginViewModel(_api, OnLoggedIn);
         ReportsVm = new ReportsViewModel(_api);
+        FiscalDevicesVm = new FiscalDevicesViewModel(_api);
 
         GoBackCommand = new RelayCommand(ShowMenu, () => ShowPageChrome);
         ShowSalesCommand = new RelayCommand(() => Navigate("Satış", null, chrome: false));
@@ -49,7 +50,11 @@ public sealed class MainViewModel : ViewModelBase
         ShowEtiketCommand = new RelayCommand(() => Navigate("Etiket", null));
         LaunchErpCommand = new RelayCommand(() => AppLauncher.LaunchOrWarn(BridaVexApp.Erp));
         ShowCashRegistersCommand = new RelayCommand(() => Navigate("Kasalar", null));
-        ShowFiscalDevicesCommand = new RelayCommand(() => Navigate("Mali cihazlar", null));
+        ShowFiscalDevicesCommand = new RelayCommand(() =>
+        {
+            Navigate("Mali cihazlar", FiscalDevicesVm);
+            _ = FiscalDevicesVm.LoadAsync();
+        });
         ShowSettingsCommand = new RelayCommand(() => Navigate("Ayarlar", null));
         LogoutCommand = new RelayCommand(Logout, () => IsLoggedIn);
 
@@ -61,6 +66,7 @@ public sealed class MainViewModel : ViewModelBase
     public LoginViewModel LoginVm { get; }
     public MainMenuViewModel MenuVm { get; }
     public ReportsViewModel ReportsVm { get; }
+    public FiscalDevicesViewModel FiscalDevicesVm { get; }
     public LicenseStateService LicenseState { get; }
     public LicensePanelViewModel LicensePanelVm { get; }
 
