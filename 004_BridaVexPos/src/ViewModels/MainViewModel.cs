@@ -37,19 +37,34 @@ public sealed class MainViewModel : ViewModelBase
         LoginVm = new LoginViewModel(_api, OnLoggedIn);
         ReportsVm = new ReportsViewModel(_api);
         FiscalDevicesVm = new FiscalDevicesViewModel(_api);
+        PartiesVm = new PartiesManagementViewModel(_api);
+        ProductsVm = new ProductsViewModel(_api);
+        CashRegistersVm = new CashRegistersViewModel(_api);
 
         GoBackCommand = new RelayCommand(ShowMenu, () => ShowPageChrome);
         ShowSalesCommand = new RelayCommand(() => Navigate("Satış", null, chrome: false));
-        ShowProductsCommand = new RelayCommand(() => Navigate("Ürün yönetimi", null));
+        ShowProductsCommand = new RelayCommand(() =>
+        {
+            Navigate("Ürün yönetimi", ProductsVm);
+            _ = ProductsVm.LoadAsync();
+        });
         ShowReportsCommand = new RelayCommand(() =>
         {
             Navigate("Raporlar", ReportsVm);
             _ = ReportsVm.PrepareDashboardAsync();
         });
-        ShowPartiesCommand = new RelayCommand(() => Navigate("Cariler", null));
+        ShowPartiesCommand = new RelayCommand(() =>
+        {
+            Navigate("Cariler", PartiesVm);
+            _ = PartiesVm.InitializeAsync();
+        });
         ShowEtiketCommand = new RelayCommand(() => Navigate("Etiket", null));
         LaunchErpCommand = new RelayCommand(() => AppLauncher.LaunchOrWarn(BridaVexApp.Erp));
-        ShowCashRegistersCommand = new RelayCommand(() => Navigate("Kasalar", null));
+        ShowCashRegistersCommand = new RelayCommand(() =>
+        {
+            Navigate("Kasalar", CashRegistersVm);
+            _ = CashRegistersVm.LoadAsync();
+        });
         ShowFiscalDevicesCommand = new RelayCommand(() =>
         {
             Navigate("Mali cihazlar", FiscalDevicesVm);
@@ -67,6 +82,9 @@ public sealed class MainViewModel : ViewModelBase
     public MainMenuViewModel MenuVm { get; }
     public ReportsViewModel ReportsVm { get; }
     public FiscalDevicesViewModel FiscalDevicesVm { get; }
+    public PartiesManagementViewModel PartiesVm { get; }
+    public ProductsViewModel ProductsVm { get; }
+    public CashRegistersViewModel CashRegistersVm { get; }
     public LicenseStateService LicenseState { get; }
     public LicensePanelViewModel LicensePanelVm { get; }
 
