@@ -1,74 +1,42 @@
-using System.Collections.ObjectModel;
-using System.Windows.Input;
 using BridaVex.Shared.Models;
 using BridaVex.Shared.Services;
 
 namespace BridaVex.Shared.ViewModels;
 
 /// <summary>Read-only product list (POS "Ürün yönetimi", ERP "products"), searched on the server.</summary>
-public sealed class ProductsViewModel : ViewModelBase
+public sealed class ProductsViewModel(ApiClient api) : ApiListViewModel<ItemDto>(api)
 {
-    private readonly ApiClient _api;
     private string _search = "";
-    private string _status = "";
 
-    public ProductsViewModel(ApiClient api)
-    {
-        _api = api;
-        RefreshCommand = new RelayCommand(async () => await LoadAsync());
-    }
-
-    public ObservableCollection<ItemDto> Items { get; } = new();
-    public ICommand RefreshCommand { get; }
     public string Search { get => _search; set => SetField(ref _search, value); }
-    public string Status { get => _status; private set => SetField(ref _status, value); }
 
-    public async Task LoadAsync()
-    {
-        try
-        {
-            var items = await _api.SearchItemsAsync(Search.Trim(), 500);
-            Items.Clear();
-            foreach (var item in items)
-                Items.Add(item);
-            Status = $"{items.Count} ürün";
-        }
-        catch (Exception ex)
-        {
-            Status = ex.Message;
-        }
-    }
+    protected override Task<List<ItemDto>> FetchAsync() => Api.SearchItemsAsync(Search.Trim(), 500);
+
+    protected override string Describe(List<ItemDto> rows) => $"{rows.Count} ürün";
 }
 
 /// <summary>Read-only list of the cash registers (POS "Kasalar", ERP "cash-registers").</summary>
-public sealed class CashRegistersViewModel : ViewModelBase
+public sealed class CashRegistersViewModel(ApiClient api) : ApiListViewModel<CashRegisterDto>(api)
 {
-    private readonly ApiClient _api;
-    private string _status = "";
+    protected override Task<List<CashRegisterDto>> FetchAsync() => Api.GetCashRegistersAsync(active: false);
 
-    public CashRegistersViewModel(ApiClient api)
-    {
-        _api = api;
-        RefreshCommand = new RelayCommand(async () => await LoadAsync());
-    }
+    protected override string Describe(List<CashRegisterDto> rows) => $"{rows.Count} kasa";
+}
 
-    public ObservableCollection<CashRegisterDto> Items { get; } = new();
-    public ICommand RefreshCommand { get; }
-    public string Status { get => _status; private set => SetField(ref _status, value); }
+/// <summary>The fiscal cash registers (ÖKC) known to the API, read-only.</summary>
+public sealed class FiscalDevicesViewModel(ApiClient api) : ApiListViewModel<FiscalDeviceDto>(api)
+{
+    protected override Task<List<FiscalDeviceDto>> FetchAsync() => Api.GetFiscalDevicesAsync();
 
-    public async Task LoadAsync()
-    {
-        try
-        {
-            var registers = await _api.GetCashRegistersAsync(active: false);
-            Items.Clear();
-            foreach (var register in registers)
-                Items.Add(register);
-            Status = $"{registers.Count} kasa";
-        }
-        catch (Exception ex)
-        {
-            Status = ex.Message;
-        }
-    }
+    protected override string Describe(List<FiscalDeviceDto> rows) =>
+        rows.Count == 0 ? "Tanımlı mali cihaz yok" : $"{rows.Count} mali cihaz";
+}
+
+/// <summary>Account movements of every party (documents and the payments on them), newest first.</summary>
+public sealed class PartyAccountViewModel(ApiClient api) : ApiListViewModel<PartyMovementDto>(api)
+{
+    protected override Task<List<PartyMovementDto>> FetchAsync() => Api.GetPartyMovementsAsync();
+
+    protected override string Describe(List<PartyMovementDto> rows) =>
+        $"{rows.Count} hareket · borç {rows.Sum(r => r.Debit):N2} · alacak {rows.Sum(r => r.Credit):N2}";
 }
