@@ -27,6 +27,7 @@ public static partial class StubServer
         MapCore(app);
         MapReports(app);
         MapParties(app);
+        MapLabel(app);
         return app;
     }
 }

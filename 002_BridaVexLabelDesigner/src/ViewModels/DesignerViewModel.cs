@@ -501,7 +501,7 @@ public sealed class DesignerViewModel : ViewModelBase
     /// <summary>
     /// The grid is held between 0.5 and 10 mm.
     /// </summary>
-    public double GridMm { get => _gridMm; set => SetField(ref _gridMm, Math.Clamp(value, 0.5, 10)); }
+    public double GridMm { get => _gridMm; set { if (SetField(ref _gridMm, Math.Clamp(value, 0.5, 10))) OnPropertyChanged(nameof(GridPx)); } }
     /// <summary>
     /// 3.7795275590551185 is 96 px per inch divided by 25.4 mm per inch. A grid of 1 mm is 3.78 px.
     /// </summary>
@@ -1182,7 +1182,7 @@ public sealed class DesignerViewModel : ViewModelBase
             string? loadedPath = null;
             if (entries.Count > 0)
             {
-                loadedPath = entries[0].Path;
+                loadedPath = entries[0].FullPath;
                 disk = BridaVex.LabelDesigner.Services.DesignFolderService.Load(loadedPath);
             }
 
@@ -2429,12 +2429,12 @@ public sealed class DesignerViewModel : ViewModelBase
         if (string.Equals(CurrentDesignPath, path, StringComparison.OrdinalIgnoreCase))
         {
             CurrentDesignPath = null;
-            // A default tuple has a null Path, so an empty listing falls through to the built-in
+            // A default tuple has a null FullPath, so an empty listing falls through to the built-in
             // default.
             var next = BridaVex.LabelDesigner.Services.DesignFolderService.List(SelectedType).FirstOrDefault();
-            if (next.Path != null)
+            if (next.FullPath != null)
             {
-                LoadFromPath(next.Path);
+                LoadFromPath(next.FullPath);
             }
             else
             {
