@@ -35,8 +35,9 @@ public partial class PrintView : UserControl
             .Where(e => e.Template != null)
             .Select(e => new LabeledOption<DesignTemplate>(e.Template!, e.Label))
             .ToList();
+        var keep = (TemplateCombo.SelectedItem as LabeledOption<DesignTemplate>)?.Value.Id ?? settings.LastTemplateId;
         TemplateCombo.ItemsSource = templates;
-        TemplateCombo.SelectedItem = templates.FirstOrDefault(t => t.Value.Id == settings.LastTemplateId) ?? templates.FirstOrDefault();
+        TemplateCombo.SelectedItem = templates.FirstOrDefault(t => t.Value.Id == keep) ?? templates.FirstOrDefault();
 
         PrinterCombo.ItemsSource = settings.Printers.Select(p => new LabeledOption<string>(p.Id, p.Name))
             .Prepend(new LabeledOption<string>("", "Şablondaki yazıcı")).ToList();
@@ -93,17 +94,6 @@ public partial class PrintView : UserControl
             await SearchAsync(1);
     }
 
-    /// <summary>The chosen template is remembered for the next start.</summary>
-    private void TemplateCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        var settings = AppSettingsStore.Load();
-        if (TemplateCombo.SelectedItem is LabeledOption<DesignTemplate> option && option.Value.Id != settings.LastTemplateId)
-        {
-            settings.LastTemplateId = option.Value.Id;
-            AppSettingsStore.Save(settings);
-        }
-    }
-
     private void SelectAll_Click(object sender, RoutedEventArgs e) => ProductList.SelectAll();
 
     /// <summary>Products whose data fails the template's compliance profile are skipped and listed.</summary>
@@ -125,6 +115,13 @@ public partial class PrintView : UserControl
         var copies = int.TryParse(CopiesBox.Text, out var c) ? Math.Clamp(c, 1, 999) : 1;
         var options = PrintOptionsResolver.ForTemplate(template.PrinterProfileId, copies, false, PrinterCombo.SelectedValue as string);
         var settings = AppSettingsStore.Load();
+        if (settings.LastTemplateId != template.Id)
+        {
+            // The template printed with is offered first on the next start.
+            settings.LastTemplateId = template.Id;
+            AppSettingsStore.Save(settings);
+        }
+
         var printed = 0;
         var skipped = new List<string>();
         foreach (var product in products)

@@ -95,9 +95,9 @@ public static partial class TemplateRenderService
     private static bool PrintToDriver(DesignTemplate template, IReadOnlyDictionary<string, string> data, string jobName, LabelPrintOptions options)
     {
         var dialog = new PrintDialog();
+        using var server = new LocalPrintServer();
         if (!string.IsNullOrWhiteSpace(options.PrinterName))
         {
-            using var server = new LocalPrintServer();
             dialog.PrintQueue = server.GetPrintQueues().FirstOrDefault(q =>
                     string.Equals(q.FullName, options.PrinterName, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidOperationException("Yazıcı bulunamadı: " + options.PrinterName);

@@ -79,7 +79,7 @@ public static partial class TemplateRenderService
                 DesignFieldKind.Text when value.Length > 0 => TextZpl(f, value, dpi, w, h, o),
                 DesignFieldKind.Barcode when value.Length > 0 => ResolveSymbology(f, value) switch
                 {
-                    BarcodeSymbology.Qr => $"^BQ{o},2,{Math.Clamp(Math.Min(w, h) / 30, 1, 10)}^FH^FDQA,{ZplText(value)}",
+                    BarcodeSymbology.Qr => $"^BQN,2,{Math.Clamp(Math.Min(w, h) / 30, 1, 10)}^FH^FDQA,{ZplText(value)}",
                     BarcodeSymbology.Ean13 => $"^BY2^BE{o},{h},N,N^FD{value}",
                     _ => $"^BY2^BC{o},{h},N,N,N^FH^FD{ZplText(value)}"
                 },
