@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using BridaVex.LabelDesigner.Views;
 using BridaVex.Licensing.Services;
 using BridaVex.Licensing.ViewModels;
 using BridaVex.Shared.Services;
@@ -18,6 +19,7 @@ public sealed class MainViewModel : ViewModelBase
     private readonly SessionHeartbeatService _heartbeat;
     private readonly YazarkasaHostManager _yazarkasa = new();
 
+    private LabelShellView? _labelShell;
     private object? _currentPage;
     private string _pageTitle = "";
     private bool _showPageChrome;
@@ -58,7 +60,8 @@ public sealed class MainViewModel : ViewModelBase
             Navigate("Cariler", PartiesVm);
             _ = PartiesVm.InitializeAsync();
         });
-        ShowEtiketCommand = new RelayCommand(() => Navigate("Etiket", null));
+        // The label designer is created once and kept, so its open design survives going back.
+        ShowEtiketCommand = new RelayCommand(() => Navigate("Etiket", _labelShell ??= new LabelShellView(embedded: true)));
         LaunchErpCommand = new RelayCommand(() => AppLauncher.LaunchOrWarn(BridaVexApp.Erp));
         ShowCashRegistersCommand = new RelayCommand(() =>
         {
