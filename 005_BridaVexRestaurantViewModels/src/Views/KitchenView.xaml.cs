@@ -1,0 +1,6 @@
+namespace BridaVex.Restaurant.Views;
+
+public partial class KitchenView
+{
+    public KitchenView() => InitializeComponent();
+}

@@ -1,0 +1,6 @@
+namespace BridaVex.Restaurant.Views;
+
+public partial class SettingsView
+{
+    public SettingsView() => InitializeComponent();
+}
