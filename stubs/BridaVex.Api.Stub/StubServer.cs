@@ -26,6 +26,8 @@ public static partial class StubServer
         MapLicensing(app);
         MapCore(app);
         MapReports(app);
+        MapParties(app);
+        MapLabel(app);
         MapRestaurant(app);
         return app;
     }

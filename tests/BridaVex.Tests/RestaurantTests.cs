@@ -5,7 +5,6 @@ namespace BridaVex.Tests;
 
 /// <summary>
 /// The calls the restaurant screen makes (its view model needs a WPF dispatcher), against the stand-in.
-/// Request types are target-typed: the stand-in compiles the same model files, so their names are ambiguous here.
 /// </summary>
 [Collection("stub")]
 public sealed class RestaurantTests(StubFixture stub)
