@@ -28,6 +28,7 @@ public static partial class StubServer
         MapReports(app);
         MapParties(app);
         MapLabel(app);
+        MapRestaurant(app);
         return app;
     }
 }
