@@ -83,6 +83,7 @@ public sealed class MainViewModel : ViewModelBase
         "efatura-send" => Page(new EFaturaSendViewModel(_api), p => _ = p.LoadAsync()),
         "efatura-inbox" => Page(new EFaturaInboxViewModel(_api), p => _ = p.LoadAsync()),
         "edonusum" => Page(new EdonusumViewModel(_api), p => _ = p.LoadAsync()),
+        "platforms" => Page(new PlatformsViewModel(_api), p => _ = p.LoadAsync()),
         "report-sales" => Report(FullPageReportKind.Sales),
         "report-invoice" => Report(FullPageReportKind.Invoice),
         "report-party" => Report(FullPageReportKind.Party),

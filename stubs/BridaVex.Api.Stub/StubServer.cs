@@ -28,6 +28,8 @@ public static partial class StubServer
         MapReports(app);
         MapParties(app);
         MapErp(app);
+        MapLabel(app);
+        MapRestaurant(app);
         return app;
     }
 }
