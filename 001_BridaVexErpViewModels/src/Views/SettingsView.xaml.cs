@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace BridaVex.Erp.Views;
+
+public partial class SettingsView : UserControl
+{
+    public SettingsView() => InitializeComponent();
+}
