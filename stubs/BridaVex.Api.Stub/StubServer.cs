@@ -26,6 +26,7 @@ public static partial class StubServer
         MapLicensing(app);
         MapCore(app);
         MapReports(app);
+        MapPos(app);
         return app;
     }
 }

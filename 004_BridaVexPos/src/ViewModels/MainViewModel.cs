@@ -37,9 +37,14 @@ public sealed class MainViewModel : ViewModelBase
         LoginVm = new LoginViewModel(_api, OnLoggedIn);
         ReportsVm = new ReportsViewModel(_api);
         FiscalDevicesVm = new FiscalDevicesViewModel(_api);
+        PosVm = new PosViewModel(_api, LicenseState, ShowMenu);
 
         GoBackCommand = new RelayCommand(ShowMenu, () => ShowPageChrome);
-        ShowSalesCommand = new RelayCommand(() => Navigate("Satış", null, chrome: false));
+        ShowSalesCommand = new RelayCommand(() =>
+        {
+            Navigate("Satış", PosVm, chrome: false);
+            _ = PosVm.ActivateAsync();
+        });
         ShowProductsCommand = new RelayCommand(() => Navigate("Ürün yönetimi", null));
         ShowReportsCommand = new RelayCommand(() =>
         {
@@ -55,7 +60,8 @@ public sealed class MainViewModel : ViewModelBase
             Navigate("Mali cihazlar", FiscalDevicesVm);
             _ = FiscalDevicesVm.LoadAsync();
         });
-        ShowSettingsCommand = new RelayCommand(() => Navigate("Ayarlar", null));
+        ShowSettingsCommand = new RelayCommand(() =>
+            Navigate("Ayarlar", new PosSettingsViewModel(_api, PosVm.ReloadSettings, PosVm.ReloadSettings)));
         LogoutCommand = new RelayCommand(Logout, () => IsLoggedIn);
 
         // The menu reads the commands and LicenseState while it builds its cards.
@@ -67,6 +73,7 @@ public sealed class MainViewModel : ViewModelBase
     public MainMenuViewModel MenuVm { get; }
     public ReportsViewModel ReportsVm { get; }
     public FiscalDevicesViewModel FiscalDevicesVm { get; }
+    public PosViewModel PosVm { get; }
     public LicenseStateService LicenseState { get; }
     public LicensePanelViewModel LicensePanelVm { get; }
 

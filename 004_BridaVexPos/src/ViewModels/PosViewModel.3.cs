@@ -94,7 +94,7 @@ public sealed partial class PosViewModel : ViewModelBase
                 {
                     // Clearing the cart also resets IsReturnMode, so the return label must come
                     // from request.IsReturn rather than the mode.
-                    ClearCartAfterSale(fiscalResult.FiscalData?.ReceiptNo, payments, resetLines: true);
+                    ClearCartAfterSale(fiscalResult.FiscalData?.ReceiptNo, payments);
                     var receiptNo = fiscalResult.FiscalData?.ReceiptNo;
                     // Dereferences payments, so a non-account sale reaching here must have a
                     // payments list.
@@ -114,7 +114,7 @@ public sealed partial class PosViewModel : ViewModelBase
             {
                 // Captured before clearing, because ClearCartAfterSale resets the return mode.
                 var wasReturn = IsReturnMode;
-                ClearCartAfterSale(payments: payments, resetLines: true);
+                ClearCartAfterSale(payments: payments);
                 Status = wasReturn ? "İade tamamlandı" : "Satış tamamlandı";
             }
         }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using BridaVex.Shared.Exceptions;
 using BridaVex.Shared.Helpers;
 using BridaVex.Shared.Models;
 using BridaVex.Shared.Services;
@@ -26,7 +27,7 @@ public sealed partial class PosViewModel : ViewModelBase
     private async Task ToggleShiftAsync()
     {
         if (!string.IsNullOrEmpty(_currentShiftId)) await CloseShiftAsync();
-        else await EnsureShiftAsync(openDropdown: true);
+        else await EnsureShiftAsync(forcePrompt: true);
     }
 
     private void SetButtonSize(string size)
@@ -151,7 +152,7 @@ public sealed partial class PosViewModel : ViewModelBase
         Status = $"Sunucuya gönderiliyor… ({_api.BaseUrl})";
         try
         {
-            var hasLicense = await _api.GetAsync("/api/v1/licensing/has-license");
+            var hasLicense = await _api.GetAsync<HasLicenseResponse>("/api/v1/licensing/has-license");
             PosTrace.Event("POS_LICENSE_CHECK", new { hasLicense.HasLicense, hasLicense.Status, hasLicense.Message });
             if (!hasLicense.HasLicense)
             {
@@ -175,11 +176,13 @@ public sealed partial class PosViewModel : ViewModelBase
                 OpenAccountDocument = onAccount,
                 CashAmount = payments.Where(p => string.Equals(p.PaymentMethod, "CASH", StringComparison.OrdinalIgnoreCase)).Sum(p => p.Amount),
                 CardAmount = payments.Where(p => string.Equals(p.PaymentMethod, "CARD", StringComparison.OrdinalIgnoreCase)).Sum(p => p.Amount),
+                Payments = payments,
                 Discount = DocumentDiscount,
                 Lines = Cart.Select(l => new SaleLineDto
                 {
                     ItemId = l.ItemId,
-                    Name = l.DisplayNameOverride,
+                    ItemVariantId = l.ItemVariantId,
+                    Name = l.DisplayNameOverride ?? l.Name,
                     UnitPrice = l.UnitPrice,
                     Quantity = l.Quantity,
                     TaxRate = l.TaxRate,
@@ -623,7 +626,7 @@ public sealed partial class PosViewModel : ViewModelBase
     private void OpenHeldCart()
     {
         if (HasFiscalLock || Busy) return;
-        var result = Views.HeldCartDialog.Prompt(OwnerWindow, hasCurrentCart: Cart.Count > 0, HeldCartStore.List());
+        var result = Views.HeldCartDialog.Prompt(OwnerWindow, canHold: Cart.Count > 0, HeldCartStore.List());
         if (result == null) return;
         if (result.Hold) HoldCart();
         else if (result.Restore != null) RestoreHeldCart(result.Restore);

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace BridaVex.Pos.Views;
+
+public partial class PosSettingsView : UserControl
+{
+    public PosSettingsView() => InitializeComponent();
+}
