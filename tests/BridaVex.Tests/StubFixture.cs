@@ -1,4 +1,6 @@
-using BridaVex.Api.Stub;
+extern alias stub;
+
+using stub::BridaVex.Api.Stub;
 using BridaVex.Shared.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;

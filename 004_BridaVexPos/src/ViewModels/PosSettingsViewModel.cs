@@ -347,6 +347,7 @@ public sealed class PosSettingsViewModel : ViewModelBase
         settings.LabelCopies = Math.Clamp(LabelCopies, 1, 500);
         settings.LabelRawHost = string.IsNullOrWhiteSpace(LabelRawHost) ? null : LabelRawHost.Trim();
         settings.LabelRawPort = LabelRawPort > 0 ? LabelRawPort : 9100;
+        settings.LabelPrinterName = string.IsNullOrWhiteSpace(LabelPrinterName) ? null : LabelPrinterName.Trim();
         settings.AutoPrintCustomerReceipt = AutoPrintCustomerReceipt;
         settings.AllowNegativeStock = AllowNegativeStock;
         settings.PosTouchDensity = NormalizeSize(TouchDensity);

@@ -531,7 +531,6 @@ public sealed partial class PosViewModel : ViewModelBase
             Cart.Add(line);
         }
 
-        SelectedCartLine = line;
         ShowFiscalCancelledBanner = false;
         RefreshCartTotals();
         Status = $"{line.DisplayName} · {line.Quantity:0.###} {line.Unit}";
