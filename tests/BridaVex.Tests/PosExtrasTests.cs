@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using BridaVex.Licensing.Services;
 using BridaVex.Pos.ViewModels;
 using BridaVex.Shared.Exceptions;
 using BridaVex.Shared.Helpers;
@@ -151,7 +150,7 @@ public sealed class PosExtrasTests(StubFixture stub)
     public void Settings_page_keeps_the_label_printer_and_passes_sizes_to_the_sale_screen()
     {
         using var api = Api();
-        var pos = new PosViewModel(api, new LicenseStateService(new LicenseApiClient()), () => { });
+        var pos = PosSaleTests.SaleScreen(api);
         var page = new PosSettingsViewModel(api, pos.ReloadSettings, pos.ReloadSettings)
         {
             LabelPrinterName = " Zebra GK420 ",

@@ -65,6 +65,8 @@ public sealed class PosSaleTests(StubFixture stub)
         UnitPrice = 30, TaxRate = 20, PriceIncludesVat = true, Quantity = qty
     };
 
+    internal static PosViewModel SaleScreen(ApiClient api) => new(api, new LicenseStateService(new LicenseApiClient()), () => { });
+
     [Fact]
     public async Task Licence_check_refuses_the_sale_with_the_server_message()
     {
@@ -144,7 +146,7 @@ public sealed class PosSaleTests(StubFixture stub)
     public async Task Sale_screen_adds_items_waits_for_the_weight_and_splits_payments()
     {
         using var api = Api();
-        var vm = new PosViewModel(api, new LicenseStateService(new LicenseApiClient()), () => { });
+        var vm = SaleScreen(api);
         var items = await api.SearchItemsAsync("", 50);
         var kola = items.Single(i => i.Id == "itm-kola");
         var peynir = items.Single(i => i.Id == "itm-peynir");
@@ -177,5 +179,27 @@ public sealed class PosSaleTests(StubFixture stub)
         vm.AddPartialPaymentCommand.Execute(null); // empty: the rest
         Assert.Equal((90, 50, 40, 0), (vm.PaidTotal, vm.CashPaid, vm.CardPaid, vm.Remaining));
         Assert.Equal("Ödeme tamam — Tamamla ile bitirin", vm.Status);
+    }
+
+    [Fact]
+    public void Escape_steps_back_one_layer_at_a_time()
+    {
+        using var api = Api();
+        var vm = SaleScreen(api);
+        var focused = 0;
+        vm.FocusBarcodeRequested += () => focused++;
+        vm.PaymentPanelVisible = true;
+        vm.SearchQuery = "kola";
+        vm.IsReturnMode = true;
+
+        vm.EscapeCommand.Execute(null);
+        Assert.Equal((false, "kola", true), (vm.PaymentPanelVisible, vm.SearchQuery, vm.IsReturnMode));
+        vm.EscapeCommand.Execute(null);
+        Assert.Equal(("", true), (vm.SearchQuery, vm.IsReturnMode));
+        vm.EscapeCommand.Execute(null);
+        Assert.False(vm.IsReturnMode);
+        Assert.Equal(0, focused);
+        vm.EscapeCommand.Execute(null);
+        Assert.Equal(1, focused);
     }
 }
