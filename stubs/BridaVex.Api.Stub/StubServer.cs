@@ -29,6 +29,7 @@ public static partial class StubServer
         MapParties(app);
         MapLabel(app);
         MapRestaurant(app);
+        MapPos(app);
         return app;
     }
 }

@@ -42,9 +42,14 @@ public sealed class MainViewModel : ViewModelBase
         PartiesVm = new PartiesManagementViewModel(_api);
         ProductsVm = new ProductsViewModel(_api);
         CashRegistersVm = new CashRegistersViewModel(_api);
+        PosVm = new PosViewModel(_api, LicenseState, ShowMenu);
 
         GoBackCommand = new RelayCommand(ShowMenu, () => ShowPageChrome);
-        ShowSalesCommand = new RelayCommand(() => Navigate("Satış", null, chrome: false));
+        ShowSalesCommand = new RelayCommand(() =>
+        {
+            Navigate("Satış", PosVm, chrome: false);
+            _ = PosVm.ActivateAsync();
+        });
         ShowProductsCommand = new RelayCommand(() =>
         {
             Navigate("Ürün yönetimi", ProductsVm);
@@ -73,7 +78,8 @@ public sealed class MainViewModel : ViewModelBase
             Navigate("Mali cihazlar", FiscalDevicesVm);
             _ = FiscalDevicesVm.LoadAsync();
         });
-        ShowSettingsCommand = new RelayCommand(() => Navigate("Ayarlar", null));
+        ShowSettingsCommand = new RelayCommand(() =>
+            Navigate("Ayarlar", new PosSettingsViewModel(_api, PosVm.ReloadSettings, PosVm.ReloadSettings)));
         LogoutCommand = new RelayCommand(Logout, () => IsLoggedIn);
 
         // The menu reads the commands and LicenseState while it builds its cards.
@@ -88,6 +94,7 @@ public sealed class MainViewModel : ViewModelBase
     public PartiesManagementViewModel PartiesVm { get; }
     public ProductsViewModel ProductsVm { get; }
     public CashRegistersViewModel CashRegistersVm { get; }
+    public PosViewModel PosVm { get; }
     public LicenseStateService LicenseState { get; }
     public LicensePanelViewModel LicensePanelVm { get; }
 
