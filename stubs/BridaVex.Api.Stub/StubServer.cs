@@ -30,6 +30,7 @@ public static partial class StubServer
         MapErp(app);
         MapLabel(app);
         MapRestaurant(app);
+        MapPos(app);
         return app;
     }
 }
