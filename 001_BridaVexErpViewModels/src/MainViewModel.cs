@@ -84,6 +84,13 @@ public sealed class MainViewModel : ViewModelBase
         "efatura-inbox" => Page(new EFaturaInboxViewModel(_api), p => _ = p.LoadAsync()),
         "edonusum" => Page(new EdonusumViewModel(_api), p => _ = p.LoadAsync()),
         "platforms" => Page(new PlatformsViewModel(_api), p => _ = p.LoadAsync()),
+        "settings" => Page(new SettingsViewModel(_api) { OpenEdonusum = () => Navigate("edonusum") }, p => p.RefreshCommand.Execute(null)),
+        "sales-order" => Trade(TradeDocKind.Order, false),
+        "sales-dispatch" => Trade(TradeDocKind.Dispatch, false),
+        "sales-invoice" => Trade(TradeDocKind.Invoice, false),
+        "purchase-order" => Trade(TradeDocKind.Order, true),
+        "purchase-dispatch" => Trade(TradeDocKind.Dispatch, true),
+        "purchase-invoice" => Trade(TradeDocKind.Invoice, true),
         "report-sales" => Report(FullPageReportKind.Sales),
         "report-invoice" => Report(FullPageReportKind.Invoice),
         "report-party" => Report(FullPageReportKind.Party),
@@ -97,6 +104,9 @@ public sealed class MainViewModel : ViewModelBase
         hub.AttachHomeHub(Navigate);
         return Page(hub, h => _ = h.InitializeAsync());
     }
+
+    private (object, Action) Trade(TradeDocKind kind, bool isPurchase) =>
+        Page(new TradeDocumentViewModel(_api, kind, isPurchase), t => _ = t.LoadAsync());
 
     private (object, Action) Report(FullPageReportKind kind) =>
         Page(new FullPageReportViewModel(_api, kind, false), r => r.RefreshCommand.Execute(null));

@@ -1,11 +1,13 @@
 // Stand-in for the local BridaVex API server and the licence servers; not part of the product.
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BridaVex.Shared.Models;
 
 namespace BridaVex.Api.Stub;
 
 /// <summary>
-/// Back-office paths: stock movements, orders, dispatches, purchases, conversion and cancel, units,
+/// Back-office paths: stock movements, orders, dispatches, purchases, conversion and cancel, company
+/// settings, units,
 /// e-invoice accounts, e-document send and the incoming e-invoice box. The e-invoice provider is
 /// not here: sending numbers the document from the stored account, the inbox yields the
 /// "incomingInvoices" of seed.json once.
@@ -86,6 +88,18 @@ public static partial class StubServer
             if (db.DerivedFrom.TryGetValue(doc.Id, out var sourceId) && db.FindDocument(sourceId) is { } source)
                 source.WorkflowStatus = db.RemainingLines(source).Sum(l => l.Quantity) < source.Lines.Sum(l => l.Quantity) ? "PARTIAL" : "OPEN";
             return Results.Ok(doc);
+        });
+
+        // Sections posted replace the stored ones; sections not posted stay.
+        app.MapPut("/api/v1/companies/current", (CompanyUpdateRequest req, Store db) =>
+        {
+            if (req.Settings is not { ValueKind: JsonValueKind.Object } posted)
+                return Error(400, "Ayarlar bir JSON nesnesi olmalı.");
+            var settings = db.Company.Settings is { ValueKind: JsonValueKind.Object } stored ? JsonObject.Create(stored)! : new JsonObject();
+            foreach (var section in posted.EnumerateObject())
+                settings[section.Name] = JsonNode.Parse(section.Value.GetRawText());
+            db.Company.Settings = JsonSerializer.SerializeToElement(settings);
+            return Results.Ok(db.Company);
         });
 
         app.MapGet("/api/v1/units", (bool? includeInactive, Store db) =>

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BridaVex.Erp.ViewModels;
 using BridaVex.Shared.Exceptions;
+using BridaVex.Shared.Helpers;
 using BridaVex.Shared.Models;
 using BridaVex.Shared.Services;
 
@@ -87,14 +88,22 @@ public sealed class ErpTests(StubFixture stub)
             Lines = [new PurchaseLineRequest { ItemId = "itm-domates", ItemVariantId = "var-domates", Quantity = 10, UnitPrice = 30, TaxRate = 1 }]
         });
 
+        // The sales invoice screen posts a sale and reads its number from the raw answer.
+        var sale = await api.CreateSaleAsync(new SaleRequest
+        {
+            PartyId = party.Id, OrderSource = "ERP", OnAccount = true,
+            Lines = [new SaleLineRequest { ItemId = "itm-domates", ItemVariantId = "var-domates", Quantity = 1, Unit = "Kg", UnitPrice = 45, TaxRate = 1, PriceIncludesVat = true }]
+        });
+        var salesInvoice = (await api.GetDocumentsAsync("SALES", 50)).Single(d => d.DocumentNumber == sale.GetProperty("documentNumber").GetString());
+
         Assert.StartsWith("SSP-", salesOrder.DocumentNumber);
         Assert.Equal("OPEN", purchaseDispatch.WorkflowStatus);
         // Prices are net: 2 × 40 + 10 % VAT.
         Assert.Equal(88, salesOrder.GrandTotal);
         Assert.Equal(303, purchase.GrandTotal);
-        Assert.Equal(stock - 3 + 5 + 10, await Balance(api, "var-domates"), 3);
+        Assert.Equal(stock - 3 + 5 + 10 - 1, await Balance(api, "var-domates"), 3);
         foreach (var (type, doc) in new[] { ("SALES_ORDER", salesOrder), ("PURCHASE_ORDER", purchaseOrder), ("SALES_DISPATCH", salesDispatch),
-                     ("PURCHASE_DISPATCH", purchaseDispatch), ("PURCHASE", purchase) })
+                     ("PURCHASE_DISPATCH", purchaseDispatch), ("PURCHASE", purchase), ("SALES", salesInvoice) })
             Assert.Equal(party.Title, (await api.GetDocumentsAsync(type, 50)).Single(d => d.Id == doc.Id).Party?.Title);
 
         var shortage = await Assert.ThrowsAsync<ApiException>(() => api.CreateTradeDispatchAsync(Trade("SALES", party.Id, 100000)));
@@ -207,5 +216,43 @@ public sealed class ErpTests(StubFixture stub)
         Assert.Equal((2, false), (updated.Decimals, updated.IsActive));
         Assert.DoesNotContain(await api.GetUnitsAsync(includeInactive: false), u => u.Id == unit.Id);
         Assert.Contains(await api.GetUnitsAsync(includeInactive: true), u => u.Id == unit.Id);
+    }
+
+    [Fact]
+    public async Task Company_settings_take_scale_payment_methods_and_code_series_and_keep_sections_not_posted()
+    {
+        using var api = Api();
+        var company = await api.GetCurrentCompanyAsync();
+        try
+        {
+            // As the settings page saves: each section merged into the settings as loaded.
+            var methods = CompanyPaymentMethods.Parse(company.Settings).ToList();
+            methods.Add(new PosPaymentMethodOption { Code = CompanyPaymentMethods.SlugFromLabel("Havale / EFT"), Label = "Havale / EFT", FiscalKind = "CARD" });
+            var series = CompanyCodeSeriesSettings.Parse(company.Settings);
+            series.Series.Add(new CodeSeriesEntry { Id = "hzm", Label = "Hizmet", Prefix = "HZM", Pad = 4, Next = 12 });
+            series.Bindings["item"] = "hzm";
+            var payload = CompanyScaleSettings.Merge(company.Settings, "28", "PRICE");
+            payload = CompanyPaymentMethods.Merge(payload, methods.Select((m, i) => { m.Sort = i + 1; return m; }));
+            payload = CompanyCodeSeriesSettings.Merge(payload, series);
+            await api.UpdateCurrentCompanyAsync(new CompanyUpdateRequest { Settings = payload });
+
+            var read = (await api.GetCurrentCompanyAsync()).Settings;
+            var scale = CompanyScaleSettings.Parse(read);
+            Assert.Equal(("28", "PRICE"), (scale.Prefixes, scale.Mode));
+            Assert.Equal(["CASH", "CARD", "yemek-karti", "havale-eft"], CompanyPaymentMethods.Parse(read).Select(m => m.Code));
+            var state = CompanyCodeSeriesSettings.Parse(read);
+            Assert.Equal(["stk", "car", "hzm"], state.Series.Select(s => s.Id));
+            Assert.Equal(("hzm", "car"), (state.Bindings["item"], state.Bindings["party"]));
+
+            // A settings object holding one section leaves the others as they were.
+            var saved = await api.UpdateCurrentCompanyAsync(new CompanyUpdateRequest { Settings = CompanyScaleSettings.Merge(null, "27", "WEIGHT") });
+            Assert.Equal("27", CompanyScaleSettings.Parse(saved.Settings).Prefixes);
+            Assert.Equal("hzm", CompanyCodeSeriesSettings.Parse(saved.Settings).Bindings["item"]);
+            Assert.Equal(4, CompanyPaymentMethods.Parse(saved.Settings).Count());
+        }
+        finally
+        {
+            await api.UpdateCurrentCompanyAsync(new CompanyUpdateRequest { Settings = company.Settings });
+        }
     }
 }

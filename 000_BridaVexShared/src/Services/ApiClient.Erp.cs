@@ -2,7 +2,7 @@ using BridaVex.Shared.Models;
 
 namespace BridaVex.Shared.Services;
 
-/// <summary>Back-office calls: stock movements, trade documents, e-documents, units, the company.</summary>
+/// <summary>Back-office calls: stock movements, trade documents, e-documents, units, the company settings.</summary>
 public sealed partial class ApiClient
 {
     public Task<ApiMessage> CreateStockMovementAsync(StockMovementRequest request) =>
@@ -51,4 +51,8 @@ public sealed partial class ApiClient
 
     public Task<UnitDefinitionDto> UpdateUnitAsync(string id, UnitDefinitionRequest request) =>
         PutAsync<UnitDefinitionDto>("/api/v1/units/" + Uri.EscapeDataString(id), request);
+
+    /// <summary>Stores the company settings JSON as sent; the answer is the company as stored.</summary>
+    public Task<CompanyDto> UpdateCurrentCompanyAsync(CompanyUpdateRequest request) =>
+        PutAsync<CompanyDto>("/api/v1/companies/current", request);
 }
