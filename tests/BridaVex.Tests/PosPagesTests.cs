@@ -2,6 +2,7 @@ using BridaVex.Shared.Exceptions;
 using BridaVex.Shared.Models;
 using BridaVex.Shared.Services;
 using BridaVex.Shared.ViewModels;
+using BridaVex.Shared.Helpers;
 using ClosedXML.Excel;
 
 namespace BridaVex.Tests;
@@ -82,5 +83,35 @@ public sealed class PosPagesTests(StubFixture stub)
         var devices = new FiscalDevicesViewModel(api);
         await devices.LoadAsync();
         Assert.Equal("1 mali cihaz", devices.Status);
+    }
+
+    [Fact]
+    public async Task Day_end_figures_and_party_movements_follow_the_sales_posted()
+    {
+        using var api = Api();
+        var day = DateTime.Today;
+        var before = await api.GetPosReportRangeAsync(day, day.AddDays(1).AddSeconds(-1));
+        var party = await api.CreatePartyAsync(new PartyDto { Title = "Gün Sonu Müşterisi" });
+
+        var cart = new List<CartLine> { PosSaleTests.Kola330(2) };
+        await api.PostAsync<CreateSaleResponse>("/api/v1/sales", PosSaleTests.SaleRequestFor(cart,
+            [new() { PaymentMethod = "CASH", Amount = 20 }, new() { PaymentMethod = "CARD", Amount = 40 }], partyId: party.Id));
+        await api.PostAsync<CreateSaleResponse>("/api/v1/sales", PosSaleTests.SaleRequestFor(
+            [PosSaleTests.Kola330(1)], [new() { PaymentMethod = "CASH", Amount = 30 }], isReturn: true, partyId: party.Id));
+
+        var after = await api.GetPosReportRangeAsync(day, day.AddDays(1).AddSeconds(-1));
+        Assert.Equal(before.SalesCount + 2, after.SalesCount);
+        Assert.Equal(before.SalesTotal + 30, after.SalesTotal, 2);
+        Assert.Equal(before.CashTotal - 10, after.CashTotal, 2);
+        Assert.Equal(before.CardTotal + 40, after.CardTotal, 2);
+        // Kola costs 18 and sells for 25 net (30 with 20% VAT): one net unit sold gives 7.
+        Assert.Equal(before.Profit + 7, after.Profit, 2);
+
+        var rows = (await api.GetPartyMovementsAsync()).Where(m => m.PartyTitle == party.Title).ToList();
+        Assert.Equal(5, rows.Count);
+        // Sale 60 and the refund paid out 30 are debits; the payments 20 + 40 and the return 30 are credits.
+        Assert.Equal(90, rows.Sum(r => r.Debit));
+        Assert.Equal(90, rows.Sum(r => r.Credit));
+        Assert.Equal(0, rows[0].Balance);
     }
 }
