@@ -11,7 +11,7 @@ public sealed partial class Store
     public List<InvoiceIntegratorConfigDto> Integrators { get; } = new();
     /// <summary>Document id to the order or dispatch it was converted from.</summary>
     public Dictionary<string, string> DerivedFrom { get; } = new();
-    /// <summary>Invoices and dispatch-free documents that did not move stock (orders never do).</summary>
+    /// <summary>Invoices that did not move stock (bought without it, or invoicing a dispatch); orders never do.</summary>
     public HashSet<string> NoStockDocuments { get; } = new();
 
     public PartyDto? FindParty(string? id) => Parties.FirstOrDefault(p => p.Id == id);
