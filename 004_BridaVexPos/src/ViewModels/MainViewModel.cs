@@ -35,6 +35,8 @@ public sealed class MainViewModel : ViewModelBase
         _licenseApi.Configure(s.ApiBaseUrl);
         LicenseState = new LicenseStateService(_licenseApi);
         LicensePanelVm = new LicensePanelViewModel(_licenseApi, LicenseState);
+        // Page mode shows what the badge's popup leaves out (demo registration).
+        LicensePageVm = new LicensePanelViewModel(_licenseApi, LicenseState, alwaysVisible: true);
         _heartbeat = new SessionHeartbeatService(_api);
         LoginVm = new LoginViewModel(_api, OnLoggedIn);
         ReportsVm = new ReportsViewModel(_api);
@@ -81,6 +83,11 @@ public sealed class MainViewModel : ViewModelBase
         ShowSettingsCommand = new RelayCommand(() =>
             Navigate("Ayarlar", new PosSettingsViewModel(_api, PosVm.ReloadSettings, PosVm.ReloadSettings)));
         LogoutCommand = new RelayCommand(Logout, () => IsLoggedIn);
+        ShowLicenseCommand = new RelayCommand(() =>
+        {
+            Navigate("Lisans", LicensePageVm);
+            _ = LicensePageVm.RefreshAsync();
+        }, () => IsLoggedIn);
 
         // The menu reads the commands and LicenseState while it builds its cards.
         MenuVm = new MainMenuViewModel(this);
@@ -97,6 +104,8 @@ public sealed class MainViewModel : ViewModelBase
     public PosViewModel PosVm { get; }
     public LicenseStateService LicenseState { get; }
     public LicensePanelViewModel LicensePanelVm { get; }
+    public LicensePanelViewModel LicensePageVm { get; }
+    public ICommand ShowLicenseCommand { get; }
 
     public ICommand GoBackCommand { get; }
     public ICommand ShowSalesCommand { get; }
