@@ -10,7 +10,6 @@ public sealed class LoginResponse
 {
     public string Token { get; set; } = "";
     public string Email { get; set; } = "";
-    public string? Name { get; set; }
 }
 
 public sealed class HealthResult
