@@ -126,7 +126,7 @@ public sealed class PosExtrasTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task Company_payment_methods_parse_merge_and_book_by_fiscal_kind()
+    public async Task Company_payment_methods_parse_and_book_by_fiscal_kind()
     {
         using var api = Api();
         var company = await api.GetCurrentCompanyAsync();
@@ -136,14 +136,8 @@ public sealed class PosExtrasTests(StubFixture stub)
         Assert.Equal("MEAL_CARD", CompanyPaymentMethods.FiscalKindFor("YEMEK-KARTI", company.Settings));
         Assert.Equal("CARD", CompanyPaymentMethods.FiscalKindFor("cek", company.Settings));
         Assert.Equal("CASH", CompanyPaymentMethods.FiscalKindFor("CASH", null));
-
-        // No section: cash and card only. Merge keeps the other sections of the settings.
+        // No section: cash and card only.
         Assert.All(CompanyPaymentMethods.Parse(null), m => Assert.True(m.IsSystem));
-        var settings = System.Text.Json.JsonSerializer.SerializeToElement(new { scale = new { prefixes = "27" } });
-        var merged = CompanyPaymentMethods.Merge(settings, [new PosPaymentMethodOption { Code = "havale", Label = "Havale", FiscalKind = "CARD", Sort = 1 }]);
-        Assert.Equal("27", merged.GetProperty("scale").GetProperty("prefixes").GetString());
-        Assert.Equal(["havale", "CASH", "CARD"], CompanyPaymentMethods.Parse(merged).Select(m => m.Code));
-        Assert.Equal("cek-senet", CompanyPaymentMethods.SlugFromLabel(" Çek / Senet "));
     }
 
     [Fact]

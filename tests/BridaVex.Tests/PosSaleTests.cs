@@ -37,7 +37,6 @@ public sealed class PosSaleTests(StubFixture stub)
             PosTrace = stamp,
             IsReturn = isReturn,
             LinePricesIncludeVat = PosSaleMath.LinePricesIncludeVat(cart),
-            BridaVexSource = "canOS",
             OpenAccountDocument = onAccount,
             CashAmount = payments.Where(p => p.PaymentMethod == "CASH").Sum(p => p.Amount),
             CardAmount = payments.Where(p => p.PaymentMethod == "CARD").Sum(p => p.Amount),

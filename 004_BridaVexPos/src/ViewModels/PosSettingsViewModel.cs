@@ -132,7 +132,11 @@ public sealed class PosSettingsViewModel : ViewModelBase
     {
         get => _scaleDriverId;
         // Any incoming driver id is normalized through the registry before it is stored.
-        set => SetField(ref _scaleDriverId, ScaleDriverRegistry.Normalize(value));
+        set
+        {
+            if (SetField(ref _scaleDriverId, ScaleDriverRegistry.Normalize(value)))
+                OnPropertyChanged(nameof(SelectedScaleDriverDescription));
+        }
     }
 
     public string ScalePortName
@@ -201,10 +205,7 @@ public sealed class PosSettingsViewModel : ViewModelBase
         set => SetField(ref _autoPrintCustomerReceipt, value);
     }
 
-    /// <summary>
-    /// This is computed from ScaleDriverId, but nothing here raises a change for it when the driver
-    /// changes.
-    /// </summary>
+    /// <summary>This is computed from ScaleDriverId, which raises its change.</summary>
     public string SelectedScaleDriverDescription =>
         ScaleDriverRegistry.GetDescriptor(ScaleDriverId).Description;
 

@@ -89,8 +89,8 @@ public sealed partial class PosViewModel : ViewModelBase
         ConfirmWeightedCommand = new RelayCommand(ConfirmWeighted);
         CancelWeightedCommand = new RelayCommand(CancelPendingWeighted);
         ChangeQuantityCommand = new RelayCommand(ChangeQuantity);
-        EditLineCommand = new RelayCommand(EditLine);
-        ApplyLineEditCommand = new RelayCommand(ApplyLineEdit);
+        EditLineCommand = new RelayCommand(EditLine, canSell);
+        ApplyLineEditCommand = new RelayCommand(ApplyLineEdit, canSell);
         RemoveLineCommand = new RelayCommand(RemoveLine);
         CloseLineEditCommand = new RelayCommand(CloseLineEdit);
         ApplyDiscountCommand = new RelayCommand(ApplyDiscountSmart, canSell);
