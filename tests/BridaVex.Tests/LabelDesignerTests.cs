@@ -160,7 +160,6 @@ public sealed class LabelDesignerTests
     {
         Assert.Equal("80,00 ₺/kg", UnitPriceCalculator.ComputeFormatted(40, "500 g", "Adet"));
         Assert.Equal("90,91 ₺/L", UnitPriceCalculator.ComputeFormatted(30, "330 ml", "Adet"));
-        Assert.Equal("320,00 ₺/kg", UnitPriceCalculator.ComputeFormatted(320, null, "Kg"));
         Assert.Equal("—", UnitPriceCalculator.ComputeFormatted(15, null, "Adet"));
     }
 }

@@ -631,7 +631,7 @@ public sealed class DesignerViewModel : ViewModelBase
         // IsSelected true.
         set
         {
-            if (_selectedField != null)
+            if (_selectedField != null && _selectedField != value)
             {
                 _selectedField.IsSelected = false;
             }

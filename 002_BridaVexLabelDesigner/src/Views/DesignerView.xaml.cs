@@ -124,9 +124,9 @@ public partial class DesignerView : UserControl
             return;
         }
 
-        // Delete is consumed only when a field is selected and removal is allowed; otherwise it
-        // passes through to focused controls.
-        if (e.Key == Key.Delete && Vm.SelectedField != null && Vm.RemoveFieldCommand.CanExecute(null))
+        // Delete is consumed only when a field is selected, removal is allowed and no text box
+        // has the key; otherwise it passes through to focused controls.
+        if (e.Key == Key.Delete && e.OriginalSource is not TextBoxBase && Vm.SelectedField != null && Vm.RemoveFieldCommand.CanExecute(null))
         {
             Vm.RemoveFieldCommand.Execute(null);
             e.Handled = true;
