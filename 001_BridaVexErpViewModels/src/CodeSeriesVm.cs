@@ -14,14 +14,14 @@ public sealed class CodeSeriesRowVm : ViewModelBase
     /// Changed fires only when SetField reports a real change, so reassigning the same value raises
     /// no event.
     /// </summary>
-    public string Label { get => _label; set { if (SetField(ref _label, value)) Changed?.Invoke(); } }
+    public string Label { get => _label; set { if (SetField(ref _label, value)) { OnPropertyChanged(nameof(Display)); Changed?.Invoke(); } } }
 
     private string _prefix = "STK";
     /// <summary>
     /// Prefix, Pad and Next all feed Preview, so each setter must also raise Preview's change or
     /// the live preview goes stale.
     /// </summary>
-    public string Prefix { get => _prefix; set { if (SetField(ref _prefix, value)) { OnPropertyChanged(nameof(Preview)); Changed?.Invoke(); } } }
+    public string Prefix { get => _prefix; set { if (SetField(ref _prefix, value)) { OnPropertyChanged(nameof(Preview)); OnPropertyChanged(nameof(Display)); Changed?.Invoke(); } } }
 
     private string _pad = "6";
     public string Pad { get => _pad; set { if (SetField(ref _pad, value)) { OnPropertyChanged(nameof(Preview)); Changed?.Invoke(); } } }

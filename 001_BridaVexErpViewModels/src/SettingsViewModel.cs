@@ -603,6 +603,9 @@ public sealed class SettingsViewModel : ViewModelBase
             });
         }
 
+        // Picking another series for a binding changes the preview as well.
+        foreach (var b in CodeBindingRows)
+            b.PropertyChanged += (_, _) => OnPropertyChanged(nameof(ItemCodePreview));
         SelectedCodeSeries = CodeSeriesRows.FirstOrDefault();
         OnPropertyChanged(nameof(ItemCodePreview));
     }

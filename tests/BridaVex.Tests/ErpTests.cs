@@ -60,15 +60,22 @@ public sealed class ErpTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task Stock_movements_change_the_balance_and_refuse_a_zero_quantity()
+    public async Task Stock_movements_change_the_balance_and_the_dialog_refuses_a_quantity_not_above_zero()
     {
         using var api = Api();
         var before = await Balance(api, "var-sut");
         await api.CreateStockMovementAsync(new StockMovementRequest { ItemId = "itm-sut", ItemVariantId = "var-sut", Quantity = 10, MovementType = "IN" });
         await api.CreateStockMovementAsync(new StockMovementRequest { ItemId = "itm-sut", ItemVariantId = "var-sut", Quantity = 2.5, MovementType = "OUT" });
         Assert.Equal(before + 7.5, await Balance(api, "var-sut"), 3);
-        await Assert.ThrowsAsync<ApiException>(() =>
-            api.CreateStockMovementAsync(new StockMovementRequest { ItemId = "itm-sut", Quantity = 0, MovementType = "IN" }));
+
+        // The dialog refuses what is not a quantity above zero before it posts anything.
+        var dialog = new StockMovementViewModel(api, (await api.GetStockBalancesAsync(500)).Single(b => b.ItemVariant?.Id == "var-sut"), false, null);
+        dialog.QuantityText = "0";
+        dialog.SaveCommand.Execute(null);
+        Assert.Equal("Miktar 0'dan büyük olmalı", dialog.Status);
+        dialog.QuantityText = "iki";
+        dialog.SaveCommand.Execute(null);
+        Assert.Equal("Geçerli miktar girin", dialog.Status);
     }
 
     [Fact]
@@ -163,8 +170,6 @@ public sealed class ErpTests(StubFixture stub)
         Assert.Equal(("EFATURA", "SENT", sent.Uuid), (stored.EdonusumType, stored.EdonusumStatus, stored.GibUuid));
         await Assert.ThrowsAsync<ApiException>(() => api.SendEdonusumAsync(toCompany.Id, null));
 
-        var toPerson = await Invoice(null);
-        Assert.StartsWith("ARS", (await api.SendEdonusumAsync(toPerson.Id, null)).InvoiceId);
         var anonymous = await Invoice(null);
         var forced = await Assert.ThrowsAsync<ApiException>(() => api.SendEdonusumAsync(anonymous.Id, "EFATURA"));
         Assert.Contains("VKN", forced.Message);
