@@ -1,3 +1,4 @@
+using System.Globalization;
 using BridaVex.Shared.Models;
 
 namespace BridaVex.Shared.Services;
@@ -5,7 +6,7 @@ namespace BridaVex.Shared.Services;
 public sealed partial class ApiClient
 {
     public Task<PosReportDto> GetPosReportRangeAsync(DateTime from, DateTime to) =>
-        GetAsync<PosReportDto>($"/api/v1/reports/pos?from={from:yyyy-MM-ddTHH:mm:ss}&to={to:yyyy-MM-ddTHH:mm:ss}");
+        GetAsync<PosReportDto>(string.Create(CultureInfo.InvariantCulture, $"/api/v1/reports/pos?from={from:s}&to={to:s}"));
 
     public Task<List<StockBalanceDto>> GetStockBalancesAsync(int take) =>
         GetAsync<List<StockBalanceDto>>($"/api/v1/stock/balances?take={take}");
