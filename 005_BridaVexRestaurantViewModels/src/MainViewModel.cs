@@ -408,7 +408,8 @@ public sealed class MainViewModel : ViewModelBase
         get => _selectedCategory;
         set
         {
-            if (SetField(ref _selectedCategory, value))
+            // The category box writes null while LoadItemsAsync rebuilds its list; the filter stays.
+            if (value != null && SetField(ref _selectedCategory, value))
                 _ = LoadItemsAsync();
         }
     }
@@ -575,11 +576,13 @@ public sealed class MainViewModel : ViewModelBase
     private async Task LoadCashRegistersAsync()
     {
         var rows = await _api.GetCashRegistersAsync(active: true);
+        // Read before the list is cleared: a list control bound to it clears the selection with it.
+        var selectedId = SelectedCashRegister?.Id;
         CashRegisters.Clear();
         foreach (var row in rows)
             CashRegisters.Add(row);
-        if (SelectedCashRegister != null)
-            SelectedCashRegister = CashRegisters.FirstOrDefault(x => x.Id == SelectedCashRegister.Id)
+        if (selectedId != null)
+            SelectedCashRegister = CashRegisters.FirstOrDefault(x => x.Id == selectedId)
                 ?? CashRegisters.FirstOrDefault();
         else
             SelectedCashRegister = CashRegisters.FirstOrDefault();
@@ -588,14 +591,15 @@ public sealed class MainViewModel : ViewModelBase
     private async Task LoadTablesAsync()
     {
         var tables = await _api.GetRestaurantTablesAsync();
+        var selectedId = SelectedTable?.Id;
         Tables.Clear();
         foreach (var table in tables)
             Tables.Add(table);
         // Keeps the table selection across a reload by Id, falling back to the first table.
         // Assigning it runs the SelectedTable setter, which also reselects that table's active
         // tab.
-        if (SelectedTable != null)
-            SelectedTable = Tables.FirstOrDefault(x => x.Id == SelectedTable.Id) ?? Tables.FirstOrDefault();
+        if (selectedId != null)
+            SelectedTable = Tables.FirstOrDefault(x => x.Id == selectedId) ?? Tables.FirstOrDefault();
         else
             SelectedTable = Tables.FirstOrDefault();
         // The move target is re-found by Id. If that table no longer exists it becomes null, and
@@ -607,9 +611,11 @@ public sealed class MainViewModel : ViewModelBase
     private async Task LoadSessionsAsync()
     {
         var sessions = await _api.GetRestaurantSessionsAsync("ACTIVE");
+        var selectedId = SelectedSession?.Id;
         Sessions.Clear();
         foreach (var session in sessions)
             Sessions.Add(session);
+        SelectedSession = Sessions.FirstOrDefault(x => x.Id == selectedId);
         OnPropertyChanged(nameof(MergeCandidates));
     }
 
@@ -637,20 +643,22 @@ public sealed class MainViewModel : ViewModelBase
         Categories.Add("Tumu");
         foreach (var c in cats)
             Categories.Add(c!);
+        OnPropertyChanged(nameof(SelectedCategory));
     }
 
     private async Task LoadPlatformOrdersAsync()
     {
         var rows = await _api.GetRestaurantPlatformOrdersAsync();
+        var selectedId = SelectedPlatformOrder?.Id;
         PlatformOrders.Clear();
         foreach (var row in rows)
             PlatformOrders.Add(row);
         ApplyPlatformFilter();
         // The selected order is looked up first in the filtered list, then in the full list. An
         // order hidden by the source filter stays selected, so the retry commands stay enabled.
-        if (SelectedPlatformOrder != null)
-            SelectedPlatformOrder = FilteredPlatformOrders.FirstOrDefault(x => x.Id == SelectedPlatformOrder.Id)
-                ?? PlatformOrders.FirstOrDefault(x => x.Id == SelectedPlatformOrder.Id);
+        if (selectedId != null)
+            SelectedPlatformOrder = FilteredPlatformOrders.FirstOrDefault(x => x.Id == selectedId)
+                ?? PlatformOrders.FirstOrDefault(x => x.Id == selectedId);
     }
 
     /// <summary>
