@@ -25,8 +25,10 @@ public static partial class StubServer
             SalesCount = sales.Count,
             CashTotal = payments.Where(p => p.Method == "CASH").Sum(p => p.Amount),
             CardTotal = payments.Where(p => p.Method == "CARD").Sum(p => p.Amount),
+            // A document discount comes off the grand total after VAT (Store.Recalculate), so it comes off the profit whole.
             Profit = Math.Round(lines.Sum(x => Sign(x.Doc) * (Net(x.Line) - x.Line.Quantity * (x.Line.Item?.Variants
-                .FirstOrDefault(v => v.Id == x.Line.ItemVariantId)?.PurchasePrice ?? x.Line.Item?.Variants.FirstOrDefault()?.PurchasePrice ?? 0))), 2),
+                .FirstOrDefault(v => v.Id == x.Line.ItemVariantId)?.PurchasePrice ?? x.Line.Item?.Variants.FirstOrDefault()?.PurchasePrice ?? 0)))
+                - sales.Sum(d => Sign(d) * d.Discount), 2),
             PaymentBreakdown = payments,
             VatRows = lines.GroupBy(x => x.Line.TaxRate).Select(g => new PosReportVatRowDto
             {

@@ -95,23 +95,23 @@ public sealed class PosPagesTests(StubFixture stub)
 
         var cart = new List<CartLine> { PosSaleTests.Kola330(2) };
         await api.PostAsync<CreateSaleResponse>("/api/v1/sales", PosSaleTests.SaleRequestFor(cart,
-            [new() { PaymentMethod = "CASH", Amount = 20 }, new() { PaymentMethod = "CARD", Amount = 40 }], partyId: party.Id));
+            [new() { PaymentMethod = "CASH", Amount = 15 }, new() { PaymentMethod = "CARD", Amount = 40 }], discount: 5, partyId: party.Id));
         await api.PostAsync<CreateSaleResponse>("/api/v1/sales", PosSaleTests.SaleRequestFor(
             [PosSaleTests.Kola330(1)], [new() { PaymentMethod = "CASH", Amount = 30 }], isReturn: true, partyId: party.Id));
 
         var after = await api.GetPosReportRangeAsync(day, day.AddDays(1).AddSeconds(-1));
         Assert.Equal(before.SalesCount + 2, after.SalesCount);
-        Assert.Equal(before.SalesTotal + 30, after.SalesTotal, 2);
-        Assert.Equal(before.CashTotal - 10, after.CashTotal, 2);
+        Assert.Equal(before.SalesTotal + 25, after.SalesTotal, 2);
+        Assert.Equal(before.CashTotal - 15, after.CashTotal, 2);
         Assert.Equal(before.CardTotal + 40, after.CardTotal, 2);
-        // Kola costs 18 and sells for 25 net (30 with 20% VAT): one net unit sold gives 7.
-        Assert.Equal(before.Profit + 7, after.Profit, 2);
+        // Kola costs 18 and sells for 25 net (30 with 20% VAT): one net unit sold gives 7, less the discount of 5.
+        Assert.Equal(before.Profit + 2, after.Profit, 2);
 
         var rows = (await api.GetPartyMovementsAsync()).Where(m => m.PartyTitle == party.Title).ToList();
         Assert.Equal(5, rows.Count);
-        // Sale 60 and the refund paid out 30 are debits; the payments 20 + 40 and the return 30 are credits.
-        Assert.Equal(90, rows.Sum(r => r.Debit));
-        Assert.Equal(90, rows.Sum(r => r.Credit));
+        // Sale 55 and the refund paid out 30 are debits; the payments 15 + 40 and the return 30 are credits.
+        Assert.Equal(85, rows.Sum(r => r.Debit));
+        Assert.Equal(85, rows.Sum(r => r.Credit));
         Assert.Equal(0, rows[0].Balance);
     }
 }
