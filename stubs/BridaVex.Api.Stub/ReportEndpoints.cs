@@ -7,10 +7,10 @@ public static partial class StubServer
 {
     private static readonly WarehouseDto MainWarehouse = new() { Id = "depo-1", Name = "Merkez depo" };
 
-    /// <summary>Sums the sales documents of a range; returns count negative.</summary>
+    /// <summary>Sums the sales documents of a range (drafts are no sales yet); returns are taken off the amounts.</summary>
     public static PosReportDto SalesReport(Store db, DateTime from, DateTime to)
     {
-        var sales = db.Documents.Where(d => d.DocumentType == "SALES" && d.WorkflowStatus != "CANCELLED"
+        var sales = db.Documents.Where(d => d.DocumentType == "SALES" && d.WorkflowStatus is not ("CANCELLED" or "DRAFT")
                                             && d.CreatedAt >= from && d.CreatedAt <= to).ToList();
         double Sign(DocumentDto d) => d.IsReturn ? -1 : 1;
         var lines = sales.SelectMany(d => d.Lines.Select(l => (Doc: d, Line: l))).ToList();
