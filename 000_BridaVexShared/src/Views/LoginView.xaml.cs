@@ -2,8 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using BridaVex.Shared.ViewModels;
 
-namespace BridaVex.Erp.Views;
+namespace BridaVex.Shared.Views;
 
+/// <summary>Login page of the ERP and the restaurant (the POS keeps its own).</summary>
 public partial class LoginView : UserControl
 {
     public LoginView() => InitializeComponent();
