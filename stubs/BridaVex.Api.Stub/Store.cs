@@ -107,6 +107,15 @@ public sealed partial class Store
         doc.Subtotal = Math.Round(net, 2);
         doc.TaxTotal = Math.Round(tax, 2);
         doc.GrandTotal = Math.Round(net + tax - doc.Discount, 2);
+        // Cash paid over the total is change handed back: the drawer keeps the cash net of it.
+        var change = Math.Round(doc.Payments.Sum(p => p.Amount) - doc.GrandTotal, 2);
+        foreach (var cash in doc.Payments.Where(p => p.PaymentMethod.Equals("CASH", StringComparison.OrdinalIgnoreCase) && change > 0))
+        {
+            var back = Math.Min(cash.Amount, change);
+            cash.Amount = Math.Round(cash.Amount - back, 2);
+            change -= back;
+        }
+
         doc.PaidTotal = Math.Round(doc.Payments.Sum(p => p.Amount), 2);
         doc.RemainingTotal = Math.Round(doc.GrandTotal - doc.PaidTotal, 2);
         doc.PaymentStatus = doc.RemainingTotal <= 0.009 ? "PAID" : doc.PaidTotal > 0 ? "PARTIAL" : "UNPAID";

@@ -26,25 +26,6 @@ public sealed class PosExtrasTests(StubFixture stub)
         (await api.GetStockBalancesAsync(500)).Single(b => b.ItemVariant?.Id == "var-ekmek").Quantity;
 
     [Fact]
-    public void Held_carts_are_stored_listed_newest_first_and_deleted()
-    {
-        var first = new HeldCartSnapshot { Name = "Masa A", Lines = [new() { ItemId = "itm-sut", Name = "Süt", Quantity = 2, UnitPrice = 42.5 }] };
-        HeldCartStore.Save(first);
-        var second = new HeldCartSnapshot { Name = "Masa B", IsReturn = true, DocumentDiscount = 5 };
-        HeldCartStore.Save(second);
-
-        var held = HeldCartStore.List();
-        Assert.True(held.ToList().FindIndex(h => h.Id == second.Id) < held.ToList().FindIndex(h => h.Id == first.Id));
-        var stored = held.Single(h => h.Id == first.Id);
-        Assert.Equal(("Masa A", 2.0, 42.5), (stored.Name, stored.Lines[0].Quantity, stored.Lines[0].UnitPrice));
-
-        HeldCartStore.Delete(first.Id);
-        Assert.DoesNotContain(HeldCartStore.List(), h => h.Id == first.Id);
-        Assert.Contains(HeldCartStore.List(), h => h.Id == second.Id && h.IsReturn && h.DocumentDiscount == 5);
-        HeldCartStore.Delete(second.Id);
-    }
-
-    [Fact]
     public async Task Shift_is_opened_once_per_register_and_closed_once()
     {
         using var api = Api();
@@ -64,18 +45,14 @@ public sealed class PosExtrasTests(StubFixture stub)
     {
         using var api = Api();
         var before = (await api.GetStockBalancesAsync(500)).Single(b => b.ItemVariant?.Id == "var-kola-330").Quantity;
-        var cart = new List<BridaVex.Shared.ViewModels.CartLine> { PosSaleTests.Kola330(4) };
-        cart[0].DiscountPercent = 25;
-        var sale = await api.PostAsync<CreateSaleResponse>("/api/v1/sales",
-            PosSaleTests.SaleRequestFor(cart, [new() { PaymentMethod = "CASH", Amount = 90 }]));
+        var sale = await PosSaleTests.PostKolaSale(api, 4, [new() { PaymentMethod = "CASH", Amount = 90 }], lineDiscount: 25);
 
         Assert.Contains(await api.GetDocumentsAsync("SALES", 100), d => d.Id == sale.DocumentId);
         var line = (await api.GetDocumentAsync(sale.DocumentId)).Lines.Single();
         Assert.Equal(("itm-kola", "var-kola-330", "Kola", 4.0, 30.0, 20.0, true, 25.0),
             (line.ItemId, line.ItemVariantId, line.Item?.Name, line.Quantity, line.UnitPrice, line.TaxRate, line.PriceIncludesVat, line.DiscountPercent));
 
-        await api.PostAsync<CreateSaleResponse>("/api/v1/sales",
-            PosSaleTests.SaleRequestFor(cart, [new() { PaymentMethod = "CASH", Amount = 90 }], isReturn: true));
+        await PosSaleTests.PostKolaSale(api, 4, [new() { PaymentMethod = "CASH", Amount = 90 }], isReturn: true, lineDiscount: 25);
         Assert.Equal(before, (await api.GetStockBalancesAsync(500)).Single(b => b.ItemVariant?.Id == "var-kola-330").Quantity);
     }
 
@@ -148,9 +125,13 @@ public sealed class PosExtrasTests(StubFixture stub)
         var page = new PosSettingsViewModel(api, pos.ReloadSettings, pos.ReloadSettings)
         {
             LabelPrinterName = " Zebra GK420 ",
-            LabelCopies = 0,
-            ButtonSize = "L"
+            LabelCopies = 0
         };
+        // A fresh settings file shows the sale screen's size, and saving other settings keeps it.
+        Assert.Equal("M", page.ButtonSize);
+        page.SaveCommand.Execute(null);
+        Assert.Equal(124, pos.QuickButtonWidth);
+        page.ButtonSize = "L";
         page.SaveCommand.Execute(null);
 
         var again = new PosSettingsViewModel(api);

@@ -93,11 +93,10 @@ public sealed class PosPagesTests(StubFixture stub)
         var before = await api.GetPosReportRangeAsync(day, day.AddDays(1).AddSeconds(-1));
         var party = await api.CreatePartyAsync(new PartyDto { Title = "Gün Sonu Müşterisi" });
 
-        var cart = new List<CartLine> { PosSaleTests.Kola330(2) };
-        await api.PostAsync<CreateSaleResponse>("/api/v1/sales", PosSaleTests.SaleRequestFor(cart,
-            [new() { PaymentMethod = "CASH", Amount = 15 }, new() { PaymentMethod = "CARD", Amount = 40 }], discount: 5, partyId: party.Id));
-        await api.PostAsync<CreateSaleResponse>("/api/v1/sales", PosSaleTests.SaleRequestFor(
-            [PosSaleTests.Kola330(1)], [new() { PaymentMethod = "CASH", Amount = 30 }], isReturn: true, partyId: party.Id));
+        // Cash 30 on the 15 left after the card: 15 is change, so the drawer keeps 15.
+        await PosSaleTests.PostKolaSale(api, 2,
+            [new() { PaymentMethod = "CASH", Amount = 30 }, new() { PaymentMethod = "CARD", Amount = 40 }], discount: 5, partyId: party.Id);
+        await PosSaleTests.PostKolaSale(api, 1, [new() { PaymentMethod = "CASH", Amount = 30 }], isReturn: true, partyId: party.Id);
 
         var after = await api.GetPosReportRangeAsync(day, day.AddDays(1).AddSeconds(-1));
         Assert.Equal(before.SalesCount + 2, after.SalesCount);

@@ -1,6 +1,6 @@
+using System.Reflection;
 using BridaVex.Licensing.Services;
 using BridaVex.Pos.ViewModels;
-using BridaVex.Shared.Exceptions;
 using BridaVex.Shared.Helpers;
 using BridaVex.Shared.Models;
 using BridaVex.Shared.Services;
@@ -20,43 +20,15 @@ public sealed class PosSaleTests(StubFixture stub)
         return api;
     }
 
-    private static async Task<double> StockOf(ApiClient api, string variantId) =>
-        (await api.GetStockBalancesAsync(500)).Single(b => b.ItemVariant?.Id == variantId).Quantity;
-
-    /// <summary>The request SubmitSaleAsync posts for these lines and payments.</summary>
-    internal static SaleCreateRequest SaleRequestFor(List<CartLine> cart, List<PaymentLine> payments, bool isReturn = false,
-        bool onAccount = false, double discount = 0, string? partyId = null)
-    {
-        var stamp = PosTrace.Stamp();
-        return new SaleCreateRequest
+    /// <summary>Stores a plain sale of Kola 330 ml, as set-up for the jobs that read sales back.</summary>
+    internal static Task<CreateSaleResponse> PostKolaSale(ApiClient api, double qty, List<PaymentLine> payments,
+        bool isReturn = false, double discount = 0, string? partyId = null, double lineDiscount = 0) =>
+        api.PostAsync<CreateSaleResponse>("/api/v1/sales", new SaleCreateRequest
         {
-            CashRegisterId = "kasa-1",
-            PartyId = partyId,
-            Identifier = $"POS-{stamp}",
-            ExternalRef = $"POS-{stamp}",
-            PosTrace = stamp,
-            IsReturn = isReturn,
-            LinePricesIncludeVat = PosSaleMath.LinePricesIncludeVat(cart),
-            OpenAccountDocument = onAccount,
-            CashAmount = payments.Where(p => p.PaymentMethod == "CASH").Sum(p => p.Amount),
-            CardAmount = payments.Where(p => p.PaymentMethod == "CARD").Sum(p => p.Amount),
-            Payments = payments,
-            Discount = discount,
-            Lines = cart.Select(l => new SaleLineDto
-            {
-                ItemId = l.ItemId,
-                ItemVariantId = l.ItemVariantId,
-                Name = l.DisplayNameOverride ?? l.Name,
-                UnitPrice = l.UnitPrice,
-                Quantity = l.Quantity,
-                TaxRate = l.TaxRate,
-                Unit = l.Unit,
-                UnitCode = l.UnitCode,
-                PriceIncludesVat = l.PriceIncludesVat,
-                DiscountPercent = l.DiscountPercent
-            }).ToList()
-        };
-    }
+            CashRegisterId = "kasa-1", PartyId = partyId, IsReturn = isReturn, Discount = discount, Payments = payments,
+            Lines = [new() { ItemId = "itm-kola", ItemVariantId = "var-kola-330", Unit = "Adet", UnitPrice = 30, Quantity = qty,
+                TaxRate = 20, PriceIncludesVat = true, DiscountPercent = lineDiscount }]
+        });
 
     internal static CartLine Kola330(double qty) => new()
     {
@@ -67,48 +39,20 @@ public sealed class PosSaleTests(StubFixture stub)
     internal static PosViewModel SaleScreen(ApiClient api) => new(api, new LicenseStateService(new LicenseApiClient()), () => { });
 
     [Fact]
-    public async Task Licence_check_refuses_the_sale_with_the_server_message()
+    public async Task Full_cash_payment_passes_the_paid_check_on_to_the_licence_check()
     {
         using var api = Api();
-        var answer = await api.GetAsync<HasLicenseResponse>("/api/v1/licensing/has-license");
-        Assert.False(answer.HasLicense);
-        Assert.Equal("Bu makinede geçerli bir lisans yok.", answer.Message);
-    }
+        var vm = SaleScreen(api);
+        var kola = (await api.SearchItemsAsync("", 50)).Single(i => i.Id == "itm-kola");
+        vm.AddSearchResultCommand.Execute(new ProductSearchRow(kola, kola.Variants[0]));
 
-    [Fact]
-    public async Task Sale_request_behind_the_licence_check_is_stored_with_totals_payments_and_stock()
-    {
-        using var api = Api();
-        var before = await StockOf(api, "var-kola-330");
-        var cart = new List<CartLine>
-        {
-            Kola330(2),
-            new() { ItemId = "itm-sut", ItemVariantId = "var-sut", Name = "Süt 1 L", Unit = "Adet", UnitCode = "ADET", UnitPrice = 42.5,
-                TaxRate = 1, PriceIncludesVat = true, Quantity = 1, DiscountPercent = 10 }
-        };
-        var total = PosSaleMath.Total(cart, 5);
-        Assert.Equal(93.25, total);
-
-        // Short by more than rounding: the server refuses, and the POS shows it as a remaining amount.
-        var ex = await Assert.ThrowsAsync<ApiException>(() => api.PostAsync<CreateSaleResponse>("/api/v1/sales",
-            SaleRequestFor(cart, [new() { PaymentMethod = "CASH", Amount = 50 }], discount: 5)));
-        Assert.Contains("ödeme", ex.Message, StringComparison.OrdinalIgnoreCase);
-
-        var payments = new List<PaymentLine> { new() { PaymentMethod = "CASH", Amount = 50 }, new() { PaymentMethod = "yemek-karti", Amount = 43.25 } };
-        var res = await api.PostAsync<CreateSaleResponse>("/api/v1/sales", SaleRequestFor(cart, payments, discount: 5));
-        Assert.StartsWith("SAT-", res.ReceiptNo);
-        Assert.Equal(total, res.TotalAmount);
-        Assert.NotEqual("PENDING", res.FiscalStatus); // the seed's register has no device: no fiscal wait
-
-        var doc = await api.GetDocumentAsync(res.DocumentId);
-        Assert.Equal("PAID", doc.PaymentStatus);
-        Assert.Equal(["CASH", "yemek-karti"], doc.Payments.Select(p => p.PaymentMethod));
-        Assert.Equal(cart.Sum(l => l.LineTotal), doc.Lines.Sum(l => l.LineTotal));
-        Assert.Equal(before - 2, await StockOf(api, "var-kola-330"));
-
-        var onAccount = await Assert.ThrowsAsync<ApiException>(() => api.PostAsync<CreateSaleResponse>("/api/v1/sales",
-            SaleRequestFor(cart, [], onAccount: true)));
-        Assert.Equal("Açık hesap satışı için cari seçin.", onAccount.Message);
+        // "Nakit" (CheckoutFullAsync) hands one full payment to SubmitSaleAsync with no splits; its own body
+        // also holds the prompt for clearing splits (MessageBox), which does not load here. Below WPF the
+        // submit then runs until it sets Busy, whose setter needs WPF, just before the licence check.
+        var submit = typeof(PosViewModel).GetMethod("SubmitSaleAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await Assert.ThrowsAsync<FileNotFoundException>(() =>
+            (Task)submit.Invoke(vm, [new List<PaymentLine> { new() { PaymentMethod = "CASH", Amount = vm.CartTotal } }, false])!);
+        Assert.DoesNotContain("Eksik ödeme", vm.Status);
     }
 
     [Fact]

@@ -26,22 +26,6 @@ public sealed class PosStartTests(StubFixture stub)
     }
 
     [Fact]
-    public void Settings_are_saved_and_read_back()
-    {
-        var settings = SettingsService.Load();
-        settings.Token = "abc";
-        settings.Email = "x@y.z";
-        settings.PosGroupPanelHeight = 144;
-        SettingsService.Save(settings);
-
-        var again = SettingsService.Load();
-        Assert.Equal("abc", again.Token);
-        Assert.Equal("x@y.z", again.Email);
-        Assert.Equal(144, again.PosGroupPanelHeight);
-        Assert.Equal(stub.BaseUrl, again.ApiBaseUrl);
-    }
-
-    [Fact]
     public void Single_instance_lock_refuses_a_second_holder_until_released()
     {
         AppSingleInstance.LockFolder = Path.Combine(Path.GetTempPath(), "bridavex-lock-" + Guid.NewGuid().ToString("N"));

@@ -25,7 +25,7 @@ public sealed class ClientSettings
     public bool AutoPrintCustomerReceipt { get; set; }
     public bool AllowNegativeStock { get; set; }
     public string PosTouchDensity { get; set; } = "medium";
-    public double PosQuickButtonWidth { get; set; }
-    public double PosQuickButtonHeight { get; set; }
+    public double PosQuickButtonWidth { get; set; } = 124;
+    public double PosQuickButtonHeight { get; set; } = 92;
     public double PosGroupPanelHeight { get; set; } = 120;
 }

@@ -141,7 +141,7 @@ public sealed partial class PosViewModel : ViewModelBase
         // The 0.009 tolerance lets a payment that falls short of the total only through rounding
         // pass the check. On-account sales skip this check entirely, since they are allowed to be
         // unpaid.
-        if (!onAccount && PaidTotal + 0.009 < CartTotal)
+        if (!onAccount && payments.Sum(p => p.Amount) + 0.009 < CartTotal)
         {
             Status = $"Eksik ödeme: kalan {RemainingText}";
             return;
