@@ -193,7 +193,23 @@ public sealed class LabelDesignerApiTests
         Assert.Equal("320,00 ₺/kg", data["item.unitPrice"]);
         Assert.Equal("Süt ürünleri", data["item.category"]);
         Assert.Equal("Örnek Market", data["company.name"]);
-        Assert.Equal("", data["item.netContent"]);
+        Assert.Equal("1 kg", data["item.netContent"]);
+    }
+
+    [Fact]
+    public async Task Products_with_their_label_data_pass_the_print_check_and_one_without_an_origin_does_not()
+    {
+        var settings = new AppSettings { CompanyName = "Örnek Market", OperatorAddress = "Kadıköy, İstanbul" };
+        async Task<ComplianceResult> Check(ComplianceProfile profile, string name)
+        {
+            var product = Assert.Single((await ProductService.SearchAsync(name, 10)).Items);
+            var template = ComplianceTemplateFactory.Create(profile, DesignTemplateType.Shelf, 70, 40);
+            return ComplianceValidator.ValidatePrint(template, ProductService.ToLabelData(product, settings), product.DisplayName);
+        }
+
+        Assert.Empty((await Check(ComplianceProfile.TradePrice, "Ekmek")).Errors);
+        Assert.Empty((await Check(ComplianceProfile.AgriculturalFood, "peynir")).Errors);
+        Assert.Equal("Domates: Menşei / üretim yeri değeri boş", Assert.Single((await Check(ComplianceProfile.TradePrice, "Domates")).Errors).Message);
     }
 
     [Fact]

@@ -13,6 +13,19 @@ public sealed class ItemDto
     public string? CategoryName { get; set; }
     public string? BrandName { get; set; }
     public string? Description { get; set; }
+    public string? ProductOrigin { get; set; }
+    public string? ProductContent { get; set; }
+    public string? NetQuantity { get; set; }
+    public string? Ingredients { get; set; }
+    public string? Allergens { get; set; }
+    public string? BestBefore { get; set; }
+    public string? ExpiryDate { get; set; }
+    public string? StorageConditions { get; set; }
+    public string? NutritionInfo { get; set; }
+    public string? AlcoholByVolume { get; set; }
+    public string? UsageInstructions { get; set; }
+    public string? PreviousPrice { get; set; }
+    public string? ProducerName { get; set; }
     public List<ItemVariantDto> Variants { get; set; } = new();
 }
 

@@ -119,6 +119,19 @@ public static class ProductService
             CategoryId = item.CategoryName ?? "",
             CategoryName = item.CategoryName ?? "",
             BrandName = item.BrandName ?? "",
+            ProductOrigin = item.ProductOrigin ?? "",
+            ProductContent = item.ProductContent ?? "",
+            NetQuantity = item.NetQuantity ?? "",
+            Ingredients = item.Ingredients ?? "",
+            Allergens = item.Allergens ?? "",
+            BestBefore = item.BestBefore ?? "",
+            ExpiryDate = item.ExpiryDate ?? "",
+            StorageConditions = item.StorageConditions ?? "",
+            NutritionInfo = item.NutritionInfo ?? "",
+            AlcoholByVolume = item.AlcoholByVolume ?? "",
+            UsageInstructions = item.UsageInstructions ?? "",
+            PreviousPrice = item.PreviousPrice ?? "",
+            ProducerName = item.ProducerName ?? "",
             Source = item
         };
     }

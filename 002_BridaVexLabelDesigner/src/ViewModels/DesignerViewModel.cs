@@ -2210,6 +2210,7 @@ public sealed class DesignerViewModel : ViewModelBase
             return;
         }
 
+        Checkpoint();
         var vm = new DesignFieldViewModel(new DesignField
         {
             Key = "",
