@@ -317,6 +317,7 @@ public sealed class DocumentsViewModel : ListViewModelBase<DocumentDto>
         try
         {
             var docs = await Api.GetDocumentsAsync("SALES", 80);
+            var selectedId = SelectedItem?.Id;
             Items.Clear();
             foreach (var d in docs)
                 Items.Add(d);
@@ -325,9 +326,9 @@ public sealed class DocumentsViewModel : ListViewModelBase<DocumentDto>
             // After a reload the selection points at an object from the old list. It is remapped
             // to the matching new row by Id, or cleared if that Id is gone, which also starts a
             // fresh detail load.
-            if (SelectedItem != null)
+            if (selectedId != null)
             {
-                var match = Items.FirstOrDefault(d => d.Id == SelectedItem.Id);
+                var match = Items.FirstOrDefault(d => d.Id == selectedId);
                 SelectedItem = match;
             }
         }

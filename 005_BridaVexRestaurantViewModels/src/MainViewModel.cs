@@ -592,6 +592,7 @@ public sealed class MainViewModel : ViewModelBase
     {
         var tables = await _api.GetRestaurantTablesAsync();
         var selectedId = SelectedTable?.Id;
+        var moveTargetId = MoveTargetTable?.Id;
         Tables.Clear();
         foreach (var table in tables)
             Tables.Add(table);
@@ -604,8 +605,8 @@ public sealed class MainViewModel : ViewModelBase
             SelectedTable = Tables.FirstOrDefault();
         // The move target is re-found by Id. If that table no longer exists it becomes null, and
         // TargetTableId becomes empty, which disables MoveTableCommand.
-        if (MoveTargetTable != null)
-            MoveTargetTable = Tables.FirstOrDefault(x => x.Id == MoveTargetTable!.Id);
+        if (moveTargetId != null)
+            MoveTargetTable = Tables.FirstOrDefault(x => x.Id == moveTargetId);
     }
 
     private async Task LoadSessionsAsync()
@@ -628,6 +629,7 @@ public sealed class MainViewModel : ViewModelBase
     {
         if (!IsLoggedIn) return;
         var rows = await _api.SearchItemsAsync(ItemSearch, 60);
+        var selectedItemId = SelectedItem?.Id;
         Items.Clear();
         foreach (var item in rows.Where(x => SelectedCategory == "Tumu"
                                              || string.Equals(x.CategoryName, SelectedCategory,
@@ -635,8 +637,8 @@ public sealed class MainViewModel : ViewModelBase
             Items.Add(item);
         // A selected item that drops out of the filtered list becomes null, which disables
         // AddItemToSessionCommand.
-        if (SelectedItem != null)
-            SelectedItem = Items.FirstOrDefault(x => x.Id == SelectedItem.Id);
+        if (selectedItemId != null)
+            SelectedItem = Items.FirstOrDefault(x => x.Id == selectedItemId);
         var cats = rows.Select(x => x.CategoryName).Where(x => !string.IsNullOrWhiteSpace(x))
             .Distinct().OrderBy(x => x).ToList();
         Categories.Clear();

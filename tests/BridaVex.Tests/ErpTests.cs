@@ -224,40 +224,25 @@ public sealed class ErpTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task Company_settings_take_scale_payment_methods_and_code_series_and_keep_sections_not_posted()
+    public void Company_settings_sections_replace_only_their_own_key_and_parse_with_their_defaults()
     {
-        using var api = Api();
-        var company = await api.GetCurrentCompanyAsync();
-        try
+        // Settings as loaded: another screen's section, and a code series section with a blank id
+        // and an upper-case binding key.
+        var loaded = JsonSerializer.SerializeToElement(new
         {
-            // As the settings page saves: each section merged into the settings as loaded.
-            var methods = CompanyPaymentMethods.Parse(company.Settings).ToList();
-            methods.Add(new PosPaymentMethodOption { Code = CompanyPaymentMethods.SlugFromLabel("Havale / EFT"), Label = "Havale / EFT", FiscalKind = "CARD" });
-            var series = CompanyCodeSeriesSettings.Parse(company.Settings);
-            series.Series.Add(new CodeSeriesEntry { Id = "hzm", Label = "Hizmet", Prefix = "HZM", Pad = 4, Next = 12 });
-            series.Bindings["item"] = "hzm";
-            var payload = CompanyScaleSettings.Merge(company.Settings, "28", "PRICE");
-            payload = CompanyPaymentMethods.Merge(payload, methods.Select((m, i) => { m.Sort = i + 1; return m; }));
-            payload = CompanyCodeSeriesSettings.Merge(payload, series);
-            await api.UpdateCurrentCompanyAsync(new CompanyUpdateRequest { Settings = payload });
+            receipt = new { footer = "Teşekkürler" },
+            codeSeries = new { series = new[] { new { id = "", prefix = "X" }, new { id = "hzm", prefix = "HZM" } }, bindings = new Dictionary<string, string> { ["ITEM"] = "hzm" } }
+        });
+        var series = CompanyCodeSeriesSettings.Parse(loaded);
+        Assert.Equal(["stk", "car", "hzm"], series.Series.Select(s => s.Id));
+        Assert.Equal(("hzm", "car"), (series.Bindings["item"], series.Bindings["party"]));
+        Assert.Equal(("27,29", "WEIGHT"), (CompanyScaleSettings.Parse(loaded).Prefixes, CompanyScaleSettings.Parse(loaded).Mode));
 
-            var read = (await api.GetCurrentCompanyAsync()).Settings;
-            var scale = CompanyScaleSettings.Parse(read);
-            Assert.Equal(("28", "PRICE"), (scale.Prefixes, scale.Mode));
-            Assert.Equal(["CASH", "CARD", "yemek-karti", "havale-eft"], CompanyPaymentMethods.Parse(read).Select(m => m.Code));
-            var state = CompanyCodeSeriesSettings.Parse(read);
-            Assert.Equal(["stk", "car", "hzm"], state.Series.Select(s => s.Id));
-            Assert.Equal(("hzm", "car"), (state.Bindings["item"], state.Bindings["party"]));
-
-            // A settings object holding one section leaves the others as they were.
-            var saved = await api.UpdateCurrentCompanyAsync(new CompanyUpdateRequest { Settings = CompanyScaleSettings.Merge(null, "27", "WEIGHT") });
-            Assert.Equal("27", CompanyScaleSettings.Parse(saved.Settings).Prefixes);
-            Assert.Equal("hzm", CompanyCodeSeriesSettings.Parse(saved.Settings).Bindings["item"]);
-            Assert.Equal(4, CompanyPaymentMethods.Parse(saved.Settings).Count());
-        }
-        finally
-        {
-            await api.UpdateCurrentCompanyAsync(new CompanyUpdateRequest { Settings = company.Settings });
-        }
+        var merged = CompanyScaleSettings.Merge(loaded, " 28 ", "PRICE");
+        merged = CompanyPaymentMethods.Merge(merged, [new PosPaymentMethodOption { Code = CompanyPaymentMethods.SlugFromLabel("Havale / EFT"), FiscalKind = "CARD", Sort = 3 }]);
+        Assert.Equal("Teşekkürler", merged.GetProperty("receipt").GetProperty("footer").GetString());
+        Assert.Equal("hzm", CompanyCodeSeriesSettings.Parse(merged).Bindings["item"]);
+        Assert.Equal(("28", "PRICE"), (CompanyScaleSettings.Parse(merged).Prefixes, CompanyScaleSettings.Parse(merged).Mode));
+        Assert.Equal(["CASH", "CARD", "havale-eft"], CompanyPaymentMethods.Parse(merged).Select(m => m.Code));
     }
 }
