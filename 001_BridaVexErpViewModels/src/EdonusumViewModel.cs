@@ -246,8 +246,8 @@ public sealed class EdonusumViewModel : ViewModelBase
             else
                 await _api.UpdateInvoiceIntegratorAsync(Selected.Id, request);
 
-            Status = "Doğan e-Dönüşüm ayarı kaydedildi";
             await LoadAsync();
+            Status = "Doğan e-Dönüşüm ayarı kaydedildi";
         }
         catch (Exception ex)
         {

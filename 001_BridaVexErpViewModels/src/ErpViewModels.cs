@@ -82,6 +82,7 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
     private readonly ImportExportService _importExport;
     private System.Threading.CancellationTokenSource? _searchDebounceCts;
     private int _searchDebounceVersion;
+    private int _loadVersion;
 
     public PartiesViewModel(ApiClient api) : base(api)
     {
@@ -160,11 +161,16 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
 
     protected override async Task LoadAsync()
     {
+        // Only the newest load fills the list and clears Busy, so a slower answer for older search
+        // text cannot replace it.
+        var version = ++_loadVersion;
         Busy = true;
         Status = "Yükleniyor...";
         try
         {
             var list = await Api.GetPartiesAsync(Search);
+            if (version != _loadVersion)
+                return;
             Items.Clear();
             foreach (var p in list)
                 Items.Add(p);
@@ -173,11 +179,13 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
         }
         catch (Exception ex)
         {
-            Status = ex.Message;
+            if (version == _loadVersion)
+                Status = ex.Message;
         }
         finally
         {
-            Busy = false;
+            if (version == _loadVersion)
+                Busy = false;
         }
     }
 
@@ -190,8 +198,8 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
             : await EditorDialogService.ShowPartyEditorAsync(Api, party);
         if (saved)
         {
-            Status = party == null ? "Cari eklendi" : "Cari güncellendi";
             await LoadAsync();
+            Status = party == null ? "Cari eklendi" : "Cari güncellendi";
         }
     }
 
@@ -205,8 +213,8 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
         try
         {
             await Api.DeletePartyAsync(SelectedParty.Id);
-            Status = "Cari silindi";
             await LoadAsync();
+            Status = "Cari silindi";
         }
         catch (Exception ex)
         {
@@ -228,8 +236,8 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
             if (result != null)
             {
                 ImportExportService.ShowImportResult(result, "Cari içe aktarım");
-                Status = result.Message ?? $"{result.Imported} yeni, {result.Updated} güncellendi";
                 await LoadAsync();
+                Status = result.Message ?? $"{result.Imported} yeni, {result.Updated} güncellendi";
             }
         }
         catch (Exception ex)

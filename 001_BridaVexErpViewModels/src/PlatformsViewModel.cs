@@ -28,6 +28,7 @@ public sealed class PlatformsViewModel : ViewModelBase
     private string _tableName = "";
     private string _tableArea = "Salon";
     private int _tableSeats = 4;
+    private int _mappingsVersion;
 
     public ObservableCollection<ExternalPlatformDto> Platforms { get; } = new();
     public ObservableCollection<PlatformMappingDto> Mappings { get; } = new();
@@ -70,7 +71,7 @@ public sealed class PlatformsViewModel : ViewModelBase
     {
         get => _selectedPlatform;
         // Selecting a platform starts a mapping reload that is not awaited, and it runs outside
-        // the Busy guard. Exceptions from it are not caught here.
+        // the Busy guard. It shows its own errors in Status.
         set { if (SetField(ref _selectedPlatform, value)) _ = LoadMappingsAsync(); }
     }
     public PlatformOrderInboxDto? SelectedInbox
@@ -159,11 +160,23 @@ public sealed class PlatformsViewModel : ViewModelBase
     /// </summary>
     private async Task LoadMappingsAsync()
     {
+        // Only the newest load fills the list, so two quick selections do not mix their rows.
+        var version = ++_mappingsVersion;
         Mappings.Clear();
         if (SelectedPlatform is null)
             return;
-        foreach (var m in await _api.GetPlatformMappingsAsync(SelectedPlatform.Id))
-            Mappings.Add(m);
+        try
+        {
+            var list = await _api.GetPlatformMappingsAsync(SelectedPlatform.Id);
+            if (version != _mappingsVersion)
+                return;
+            foreach (var m in list)
+                Mappings.Add(m);
+        }
+        catch (Exception ex)
+        {
+            Status = ex.Message;
+        }
     }
 
     private async Task SavePlatformAsync()

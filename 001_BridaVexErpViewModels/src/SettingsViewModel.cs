@@ -415,9 +415,8 @@ public sealed class SettingsViewModel : ViewModelBase
             ScaleBarcodeMode = scale.Mode;
             ApplyCodeSeriesState(CompanyCodeSeriesSettings.Parse(company.Settings));
             ReplacePaymentMethods(CompanyPaymentMethods.Parse(company.Settings));
-            // Only active units are listed. A unit deactivated through SetUnitActiveAsync stays in
-            // the list until the next refresh.
-            var units = await _api.GetUnitsAsync(includeInactive: false);
+            // Inactive units are listed too, so that they can be activated again.
+            var units = await _api.GetUnitsAsync(includeInactive: true);
             Units.Clear();
             foreach (var u in units)
                 Units.Add(u);

@@ -125,8 +125,9 @@ public sealed class MainViewModel : ViewModelBase
             }
         };
 
+        // A token kept from the last login resumes that session.
         if (!string.IsNullOrWhiteSpace(s.Token))
-            _api.Configure(s.ApiBaseUrl, null);
+            OnLoggedIn();
     }
 
     public LoginViewModel LoginVm { get; }

@@ -224,6 +224,35 @@ public sealed class ErpTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task Platform_mappings_list_only_the_last_selected_platform_and_a_failed_load_shows_its_error()
+    {
+        using var api = Api();
+        var first = await api.CreateExternalPlatformAsync(new() { Name = Unique("Trendyol"), Type = "TRENDYOL_YEMEK" });
+        var second = await api.CreateExternalPlatformAsync(new() { Name = Unique("Getir"), Type = "GETIRYEMEK" });
+        await api.SavePlatformMappingAsync(new() { PlatformId = first.Id, ItemId = "itm-kola", ExternalItemId = "TY-1" });
+        await api.SavePlatformMappingAsync(new() { PlatformId = second.Id, ItemId = "itm-kola", ExternalItemId = "GY-1" });
+
+        // The second selection comes before the first one's answer.
+        var page = new PlatformsViewModel(api) { SelectedPlatform = first };
+        page.SelectedPlatform = second;
+        for (var i = 0; i < 100 && page.Mappings.Count == 0; i++)
+            await Task.Delay(20);
+        await Task.Delay(300);
+        Assert.Equal("GY-1", Assert.Single(page.Mappings).ExternalItemId);
+
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var closed = PosSaleTests.ApiAt(ClientNetworkHelper.BuildBaseUrl("127.0.0.1", port));
+        var offline = new PlatformsViewModel(closed) { SelectedPlatform = first };
+        for (var i = 0; i < 250 && offline.Status == ""; i++)
+            await Task.Delay(20);
+        Assert.NotEqual("", offline.Status);
+        Assert.Empty(offline.Mappings);
+    }
+
+    [Fact]
     public void Company_settings_sections_replace_only_their_own_key_and_parse_with_their_defaults()
     {
         // Settings as loaded: another screen's section, and a code series section with a blank id

@@ -167,11 +167,29 @@ public sealed class LabelDesignerTests
 [Collection("stub")]
 public sealed class LabelDesignerApiTests
 {
+    private readonly string _baseUrl;
+
     public LabelDesignerApiTests(StubFixture stub)
     {
         // The fixture's settings file points at the stand-in; ApiConfig reads it.
         ApiConfig.Reload();
-        Assert.Equal(stub.BaseUrl.TrimEnd('/'), ApiConfig.BaseUrl);
+        _baseUrl = stub.BaseUrl.TrimEnd('/');
+        Assert.Equal(_baseUrl, ApiConfig.BaseUrl);
+    }
+
+    [Fact]
+    public void An_api_address_saved_in_the_designers_own_settings_comes_before_the_shared_one()
+    {
+        var before = AppSettingsStore.Load();
+        try
+        {
+            AppSettingsStore.Save(new AppSettings { ApiBaseUrl = _baseUrl + "/etiket/" });
+            Assert.Equal(_baseUrl + "/etiket", ApiConfig.BaseUrl);
+        }
+        finally
+        {
+            AppSettingsStore.Save(before);
+        }
     }
 
     [Fact]

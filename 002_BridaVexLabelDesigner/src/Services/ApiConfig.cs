@@ -13,11 +13,16 @@ public static class ApiConfig
 
     private static string BuildBaseUrl()
     {
-        // The BRIDAVEX_API_URL environment variable overrides the saved settings, which override the
-        // local default. A trailing slash is removed so paths can be appended.
+        // The BRIDAVEX_API_URL environment variable overrides the designer's own saved address, then
+        // the shared settings, then the local default. A trailing slash is removed so paths can be
+        // appended.
         var env = Environment.GetEnvironmentVariable("BRIDAVEX_API_URL");
         if (!string.IsNullOrWhiteSpace(env))
             return env.Trim().TrimEnd('/');
+
+        var own = AppSettingsStore.Load().ApiBaseUrl;
+        if (!string.IsNullOrWhiteSpace(own))
+            return own.Trim().TrimEnd('/');
 
         var settings = SettingsService.Load();
         if (!string.IsNullOrWhiteSpace(settings.ApiBaseUrl))

@@ -103,7 +103,7 @@ public sealed class DesignFieldViewModel : Shared.ViewModels.ViewModelBase
         set
         {
             if (SetField(ref _label, value))
-                OnPropertyChanged(nameof(PreviewText));
+                RefreshPreviews();
         }
     }
 
@@ -601,6 +601,10 @@ public sealed class DesignFieldViewModel : Shared.ViewModels.ViewModelBase
         OnPropertyChanged(nameof(LineY1));
         OnPropertyChanged(nameof(LineX2));
         OnPropertyChanged(nameof(LineY2));
+        OnPropertyChanged(nameof(HitX));
+        OnPropertyChanged(nameof(HitY));
+        OnPropertyChanged(nameof(HitW));
+        OnPropertyChanged(nameof(HitH));
     }
 
     private void ReloadImagePreview()

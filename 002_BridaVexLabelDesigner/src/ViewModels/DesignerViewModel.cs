@@ -580,7 +580,8 @@ public sealed class DesignerViewModel : ViewModelBase
 
     /// <summary>
     /// Switching type asks about unsaved changes. Cancel re-raises PropertyChanged so the bound
-    /// selector snaps back to the old value. Yes saves first, and No discards.
+    /// selector snaps back to the old value. Yes saves first (and stays when the save does not
+    /// happen), and No discards.
     /// </summary>
     public DesignTemplateType SelectedType
     {
@@ -610,6 +611,12 @@ public sealed class DesignerViewModel : ViewModelBase
                 if (choice == MessageBoxResult.Yes)
                 {
                     SaveCurrent();
+                    // A cancelled or refused save leaves the design dirty: stay on it, as Cancel does.
+                    if (IsDirty)
+                    {
+                        OnPropertyChanged(nameof(SelectedType));
+                        return;
+                    }
                 }
             }
 
@@ -868,11 +875,22 @@ public sealed class DesignerViewModel : ViewModelBase
             return;
         }
 
-        _history.Push(BuildTemplate());
+        _history.Push(HistorySnapshot());
         CommandManager.InvalidateRequerySuggested();
     }
 
     public void PushHistory() => Checkpoint();
+
+    /// <summary>
+    /// The current design with its name as shown, so undo and redo keep the "Yeni etiket"
+    /// placeholder.
+    /// </summary>
+    private DesignTemplate HistorySnapshot()
+    {
+        var tpl = BuildTemplate();
+        tpl.Name = TemplateDisplayName;
+        return tpl;
+    }
 
     /// <summary>
     /// Rounds to the nearest grid line. With a 1 mm grid (3.78 px), 10 px becomes round(2.646)=3
@@ -892,7 +910,7 @@ public sealed class DesignerViewModel : ViewModelBase
     {
         // The history receives the current state, so it can be offered back by redo (and by undo,
         // in the Redo method below). A null result means there is nothing to step to.
-        var prev = _history.Undo(BuildTemplate());
+        var prev = _history.Undo(HistorySnapshot());
         if (prev == null)
         {
             return;
@@ -904,7 +922,7 @@ public sealed class DesignerViewModel : ViewModelBase
 
     private void Redo()
     {
-        var next = _history.Redo(BuildTemplate());
+        var next = _history.Redo(HistorySnapshot());
         if (next == null)
         {
             return;

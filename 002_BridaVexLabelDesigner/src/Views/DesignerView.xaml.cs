@@ -118,6 +118,10 @@ public partial class DesignerView : UserControl
         if (e.Key == Key.Escape)
         {
             Vm.ActiveTool = DesignerDrawTool.Select;
+            // A shape being dragged out is dropped, so mouse up commits nothing.
+            _drawing = false;
+            DesignSurface.ReleaseMouseCapture();
+            DesignSurface.Cursor = Cursors.Arrow;
             HideRubber();
             Vm.Status = "Seçim aracı";
             e.Handled = true;

@@ -221,6 +221,7 @@ public partial class SettingsView : UserControl
 
         foreach (var p in _printerItems)
             p.RefreshDisplay(_defaultPrinterId);
+        PrinterList.Items.Refresh();
 
         // Keeps the selection at the same position after removal. If the last entry was removed,
         // idx equals Count, and clamping moves the selection to the new last entry.
@@ -288,6 +289,7 @@ public partial class SettingsView : UserControl
         return new AppSettings
         {
             LastTemplateId = existing.LastTemplateId,
+            ApiBaseUrl = existing.ApiBaseUrl,
             Printers = profiles,
             DefaultPrinterId = _defaultPrinterId,
             CompanyName = CompanyNameBox.Text?.Trim() ?? "",

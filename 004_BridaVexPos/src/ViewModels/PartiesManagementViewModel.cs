@@ -17,6 +17,7 @@ public sealed class PartiesManagementViewModel : ViewModelBase
     private string _search = "";
     private string _status = "";
     private bool _isListTab = true;
+    private int _loadVersion;
 
     public ObservableCollection<PartyDto> Items { get; } = new();
 
@@ -130,12 +131,17 @@ public sealed class PartiesManagementViewModel : ViewModelBase
 
     private async Task LoadAsync()
     {
+        // Only the newest load fills the list and clears Busy, so a slower answer for older search
+        // text cannot replace it.
+        var version = ++_loadVersion;
         Busy = true;
         try
         {
             // Search is read now, not when the debounce started, so the query always uses the
             // latest text.
             var data = await _api.GetPartiesAsync(Search);
+            if (version != _loadVersion)
+                return;
             Items.Clear();
             foreach (var item in data)
                 Items.Add(item);
@@ -144,11 +150,13 @@ public sealed class PartiesManagementViewModel : ViewModelBase
         catch (Exception ex)
         {
             // Errors appear in Status and leave the previous list in place.
-            Status = ex.Message;
+            if (version == _loadVersion)
+                Status = ex.Message;
         }
         finally
         {
-            Busy = false;
+            if (version == _loadVersion)
+                Busy = false;
         }
     }
 
@@ -164,8 +172,8 @@ public sealed class PartiesManagementViewModel : ViewModelBase
         if (ok)
         {
             // A null party means a new record, which sets the status text.
-            Status = party == null ? "Cari eklendi" : "Cari güncellendi";
             await LoadAsync();
+            Status = party == null ? "Cari eklendi" : "Cari güncellendi";
         }
     }
 
@@ -185,8 +193,8 @@ public sealed class PartiesManagementViewModel : ViewModelBase
             // SelectedParty is read again after the dialog closes; the list is reloaded only if
             // the delete succeeds.
             await _api.DeletePartyAsync(SelectedParty.Id);
-            Status = "Cari silindi";
             await LoadAsync();
+            Status = "Cari silindi";
         }
         catch (Exception ex)
         {
@@ -208,9 +216,9 @@ public sealed class PartiesManagementViewModel : ViewModelBase
             if (result != null)
             {
                 ImportExportService.ShowImportResult(result, "Cari içe aktarım");
+                await LoadAsync();
                 // A server message takes precedence over the computed counts.
                 Status = result.Message ?? $"{result.Imported} yeni, {result.Updated} güncellendi";
-                await LoadAsync();
             }
         }
         catch (Exception ex)

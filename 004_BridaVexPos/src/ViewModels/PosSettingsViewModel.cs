@@ -462,6 +462,10 @@ public sealed class PosSettingsViewModel : ViewModelBase
                 ? $"{driverName} · {portName} @ {baud} · {weight.ToString("N3", CultureInfo.CurrentCulture)} kg ({stateLabel})"
                 : $"Port açıldı, tartım gelmedi · {driverName} · {portName}";
         }
+        catch (Exception ex)
+        {
+            Status = ex.Message;
+        }
         finally
         {
             Busy = false;
