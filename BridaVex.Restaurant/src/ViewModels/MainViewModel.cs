@@ -170,7 +170,7 @@ public sealed class MainViewModel : ViewModelBase
     public bool IsMenuActive => _restPage == "menu";
     public bool IsSettingsActive => _restPage == "settings";
     public bool IsFiscalActive => _restPage == "fiscal";
-    public bool IsAppsSection => _appsExpanded;
+    public bool IsAppsExpanded => _appsExpanded;
     public bool ShowDashboardPages =>
         _restPage is "salon" or "adisyon" or "inbox" or "kitchen" or "menu" or "settings";
     public FiscalDevicesViewModel FiscalDevicesVm { get; }
@@ -191,7 +191,7 @@ public sealed class MainViewModel : ViewModelBase
         if (page == "apps")
         {
             _appsExpanded = !_appsExpanded;
-            OnPropertyChanged(nameof(IsAppsSection));
+            OnPropertyChanged(nameof(IsAppsExpanded));
             return;
         }
 
