@@ -715,7 +715,7 @@ public sealed class MainViewModel : ViewModelBase
         // tab page is shown instead.
         if (SelectedTable.ActiveSession != null)
         {
-            SelectedSession = Sessions.FirstOrDefault(x => x.Id == SelectedTable!.ActiveSession!.Id)
+            SelectedSession = Sessions.FirstOrDefault(x => x.Id == SelectedTable.ActiveSession.Id)
                 ?? SelectedTable.ActiveSession;
             Status = SelectedTable.Name + " için açık adisyon seçildi.";
             SelectRestPage("adisyon");
