@@ -629,7 +629,7 @@ public sealed class SettingsViewModel : ViewModelBase
         // Series listed in Defaults can never be removed. Any series still selected by a binding
         // row is also blocked, so no binding is left pointing at a deleted id.
         if (CompanyCodeSeriesSettings.Defaults.Any(d =>
-                string.Equals(d.Item1, row.Id, StringComparison.OrdinalIgnoreCase)))
+                string.Equals(d.Id, row.Id, StringComparison.OrdinalIgnoreCase)))
             return false;
         return !CodeBindingRows.Any(b =>
             string.Equals(b.SelectedSeriesId, row.Id, StringComparison.OrdinalIgnoreCase));
