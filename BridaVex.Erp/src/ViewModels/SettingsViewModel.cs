@@ -23,8 +23,8 @@ public sealed class SettingsViewModel : ViewModelBase
     private CodeSeriesRowVm? _selectedCodeSeries;
     private EdonusumViewModel? _edonusum;
     private string _companyName = "";
-    private string _apiHost = "127.0.0.1";
-    private string _apiPort = "3842";
+    private string _apiHost = ClientNetworkHelper.DefaultHost;
+    private string _apiPort = ClientNetworkHelper.DefaultPort.ToString();
     private string _currencyCode = "TRY";
     private bool _pricesIncludeVat = true;
     private string _status = "";
@@ -342,7 +342,7 @@ public sealed class SettingsViewModel : ViewModelBase
         var current = SettingsService.Load();
         // An unparsable, zero or negative port falls back to 3842. For example, "abc" or "-1" is
         // saved as port 3842.
-        var port = int.TryParse(ApiPort, out var p) && p > 0 ? p : 3842;
+        var port = int.TryParse(ApiPort, out var p) && p > 0 ? p : ClientNetworkHelper.DefaultPort;
         current.ApiBaseUrl = ClientNetworkHelper.BuildBaseUrl(ApiHost, port);
         current.CurrencyCode = string.IsNullOrWhiteSpace(CurrencyCode) ? "TRY" : CurrencyCode;
         current.PricesIncludeVat = PricesIncludeVat;
