@@ -336,8 +336,7 @@ public sealed class DocumentsViewModel : ListViewModelBase<DocumentDto>
             // fresh detail load.
             if (selectedId != null)
             {
-                var match = Items.FirstOrDefault(d => d.Id == selectedId);
-                SelectedItem = match;
+                SelectedItem = Items.FirstOrDefault(d => d.Id == selectedId);
             }
         }
         catch (Exception ex)

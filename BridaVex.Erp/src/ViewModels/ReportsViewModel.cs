@@ -106,13 +106,12 @@ public sealed class ReportsViewModel : ViewModelBase
         try
         {
             var today = DateTime.Today;
-            var todayStart = today;
             // Inclusive end of today, one second before midnight. The week query reuses it so both
             // ranges end at the same instant.
             var todayEnd = today.AddDays(1).AddSeconds(-1);
             var weekStart = WeekStart(DateTime.Today);
 
-            var todayTask = _api.GetPosReportRangeAsync(todayStart, todayEnd);
+            var todayTask = _api.GetPosReportRangeAsync(today, todayEnd);
             var weekTask = _api.GetPosReportRangeAsync(weekStart, todayEnd);
             var stockTask = _api.GetStockBalancesAsync(500);
 
