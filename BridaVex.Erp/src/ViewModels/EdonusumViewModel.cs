@@ -268,8 +268,8 @@ public sealed class EdonusumViewModel : ViewModelBase
         {
             await _api.TestInvoiceIntegratorAsync(Selected.Id);
             Status = "Bağlantı başarılı — Giriş başarılı";
-            System.Windows.MessageBox.Show("Doğan e-Dönüşüm oturumu açıldı.",
-                "Bağlantı testi", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            MessageBox.Show("Doğan e-Dönüşüm oturumu açıldı.",
+                "Bağlantı testi", MessageBoxButton.OK, MessageBoxImage.Information);
             // Reloading reselects a row by the LoadAsync rule, so the test may leave a different
             // row selected than the one tested.
             await LoadAsync();
@@ -277,8 +277,8 @@ public sealed class EdonusumViewModel : ViewModelBase
         catch (Exception ex)
         {
             Status = ex.Message;
-            System.Windows.MessageBox.Show(ex.Message, "Bağlantı testi başarısız",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(ex.Message, "Bağlantı testi başarısız",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
@@ -290,9 +290,9 @@ public sealed class EdonusumViewModel : ViewModelBase
     {
         if (Selected is null)
             return;
-        if (System.Windows.MessageBox.Show("Bu Doğan ayarı silinsin mi?", "Sil",
-                System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning)
-            != System.Windows.MessageBoxResult.Yes)
+        if (MessageBox.Show("Bu Doğan ayarı silinsin mi?", "Sil",
+                MessageBoxButton.YesNo, MessageBoxImage.Warning)
+            != MessageBoxResult.Yes)
             return;
 
         Busy = true;

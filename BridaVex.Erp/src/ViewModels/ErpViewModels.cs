@@ -206,8 +206,8 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
     private async Task DeleteAsync()
     {
         if (SelectedParty == null) return;
-        if (System.Windows.MessageBox.Show($"{SelectedParty.Title} silinsin mi?", "Cari sil",
-                System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) != MessageBoxResult.Yes)
+        if (MessageBox.Show($"{SelectedParty.Title} silinsin mi?", "Cari sil",
+                MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             return;
         Busy = true;
         try
@@ -243,8 +243,8 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
         catch (Exception ex)
         {
             Status = ex.Message;
-            System.Windows.MessageBox.Show(ex.Message, "Excel içe aktarım hatası",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(ex.Message, "Excel içe aktarım hatası",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
@@ -555,6 +555,6 @@ public sealed class StockViewModel : ListViewModelBase<StockBalanceDto>
         // The callback reloads balances after a movement is saved, so the row reflects the new
         // quantity. The dialog is modal over the main window.
         var vm = new StockMovementViewModel(Api, SelectedItem, inbound, () => _ = LoadAsync());
-        new StockMovementWindow(vm) { Owner = System.Windows.Application.Current.MainWindow }.ShowDialog();
+        new StockMovementWindow(vm) { Owner = Application.Current.MainWindow }.ShowDialog();
     }
 }

@@ -394,7 +394,7 @@ public sealed class SettingsViewModel : ViewModelBase
         {
             Status = "CAS CL Excel hazırlanıyor…";
             // A null path means the user cancelled the save dialog.
-            var path = await new BridaVex.Shared.Services.ImportExportService(_api).ExportCasClPluAsync();
+            var path = await new ImportExportService(_api).ExportCasClPluAsync();
             Status = path != null ? $"CAS CL Excel kaydedildi: {path}" : "İptal edildi";
         }
         catch (Exception ex)

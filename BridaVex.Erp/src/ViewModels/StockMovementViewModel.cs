@@ -103,12 +103,12 @@ public sealed class StockMovementViewModel : ViewModelBase
         // allows thousands separators, "1.000" reads as 1.
         if (!double.TryParse(
                 QuantityText.Replace(',', '.'),
-                System.Globalization.NumberStyles.Any,
+                NumberStyles.Any,
                 CultureInfo.InvariantCulture,
                 out var qty)
             && !double.TryParse(
                 QuantityText,
-                System.Globalization.NumberStyles.Any,
+                NumberStyles.Any,
                 CultureInfo.CurrentCulture,
                 out qty))
         {

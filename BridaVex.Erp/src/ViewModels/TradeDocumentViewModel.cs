@@ -128,7 +128,7 @@ public sealed class TradeDocumentViewModel : ViewModelBase
             // Every command's CanExecute checks Busy. The requery makes buttons enable and disable
             // as soon as an operation starts or ends.
             if (SetField(ref _busy, value))
-                System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+                CommandManager.InvalidateRequerySuggested();
         }
     }
 
@@ -177,7 +177,7 @@ public sealed class TradeDocumentViewModel : ViewModelBase
             }
 
             // AddLine's CanExecute depends on SelectedItem, so it is requeried here.
-            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            CommandManager.InvalidateRequerySuggested();
             OnPropertyChanged(nameof(ItemLabel));
         }
     }
@@ -198,7 +198,7 @@ public sealed class TradeDocumentViewModel : ViewModelBase
         set
         {
             if (SetField(ref _selectedLine, value))
-                System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+                CommandManager.InvalidateRequerySuggested();
         }
     }
 
@@ -215,7 +215,7 @@ public sealed class TradeDocumentViewModel : ViewModelBase
                 OnPropertyChanged(nameof(CanConvertToDispatch));
                 OnPropertyChanged(nameof(CanConvertToInvoice));
                 OnPropertyChanged(nameof(HasSelectedDoc));
-                System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+                CommandManager.InvalidateRequerySuggested();
                 if (value != null)
                     _ = LoadDocDetailAsync(value.Id);
             }
@@ -438,7 +438,7 @@ public sealed class TradeDocumentViewModel : ViewModelBase
         Lines.Add(row);
         OnPropertyChanged(nameof(GrandTotal));
         OnPropertyChanged(nameof(GrandTotalText));
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
         ItemSearch = "";
         Status = $"Satır eklendi · Toplam {GrandTotalText}";
     }
@@ -450,7 +450,7 @@ public sealed class TradeDocumentViewModel : ViewModelBase
         SelectedLine = null;
         OnPropertyChanged(nameof(GrandTotal));
         OnPropertyChanged(nameof(GrandTotalText));
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
     }
 
     /// <summary>
