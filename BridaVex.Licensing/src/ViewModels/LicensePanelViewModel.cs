@@ -288,7 +288,7 @@ public sealed class LicensePanelViewModel : ViewModelBase
                 StatusIsError = !cloud.Success;
                 // When both fail, both reasons are shown, cloud first.
                 if (!cloud.Success && resp?.Message is { Length: > 0 } localMsg)
-                    StatusMessage = cloud.Message + " · " + resp.Message;
+                    StatusMessage = cloud.Message + " · " + localMsg;
             }
             else
             {
@@ -359,7 +359,7 @@ public sealed class LicensePanelViewModel : ViewModelBase
                 StatusMessage = cloud.Message;
                 StatusIsError = !cloud.Success;
                 if (!cloud.Success && resp?.Message is { Length: > 0 } localMsg)
-                    StatusMessage = cloud.Message + " · " + resp.Message;
+                    StatusMessage = cloud.Message + " · " + localMsg;
             }
             else
             {
