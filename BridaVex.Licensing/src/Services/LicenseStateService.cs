@@ -190,7 +190,7 @@ public sealed class LicenseStateService : ViewModelBase
             ? "lisans.example"
             : _status.CloudUrl;
         var seat = string.IsNullOrWhiteSpace(_status.SeatSummary)
-            ? _status.SeatsUnlimited == true
+            ? _status.SeatsUnlimited
                 ? "Aynı anda giriş: sınırsız"
                 : $"Aynı anda giriş: {_status.ActiveSessions}/{_status.MaxConcurrentUsers}"
             : _status.SeatSummary;
