@@ -359,8 +359,7 @@ public sealed partial class PosViewModel : ViewModelBase
     {
         // The wait can resume off the UI thread. Cart and status changes are marshalled back to
         // the dispatcher because the bound collections must be changed on their owning thread.
-        var dispatcher = (System.Windows.Threading.DispatcherObject?)Application.Current;
-        var d = dispatcher?.Dispatcher;
+        var d = Application.Current?.Dispatcher;
         if (d != null && !d.CheckAccess())
         {
             d.Invoke(() => FinishSuccessfulFiscalSale(cashAmt, cardAmt));
