@@ -162,12 +162,11 @@ public sealed partial class PosViewModel : ViewModelBase
             // One trace stamp serves as the identifier, the external reference and the trace id.
             // This ties the server document to the local trace log.
             var stamp = PosTrace.Stamp();
-            var identifier = $"POS-{stamp}";
             var dto = new SaleCreateRequest
             {
                 CashRegisterId = SelectedCashRegister?.Id,
                 PartyId = SelectedParty?.Id,
-                Identifier = identifier,
+                Identifier = $"POS-{stamp}",
                 ExternalRef = $"POS-{stamp}",
                 PosTrace = stamp,
                 IsReturn = IsReturnMode,
