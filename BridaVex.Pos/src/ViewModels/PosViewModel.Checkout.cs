@@ -309,12 +309,12 @@ public sealed partial class PosViewModel : ViewModelBase
         _fiscalWaitCts?.Dispose();
         _fiscalWaitCts = new CancellationTokenSource();
 
-        string terminal;
+        string outcome;
         try
         {
             // The wait is capped at five minutes. Any result other than COMPLETED or FISCAL_FAILED
             // is treated as a timeout, and the document stays pending.
-            terminal = await WaitForFiscalCompletionAsync(docId, TimeSpan.FromMinutes(5), _fiscalWaitCts.Token);
+            outcome = await WaitForFiscalCompletionAsync(docId, TimeSpan.FromMinutes(5), _fiscalWaitCts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -326,13 +326,13 @@ public sealed partial class PosViewModel : ViewModelBase
             return;
         }
 
-        if (terminal == "COMPLETED")
+        if (outcome == "COMPLETED")
         {
             FinishSuccessfulFiscalSale(cashAmt, cardAmt);
             return;
         }
 
-        if (terminal == "FISCAL_FAILED")
+        if (outcome == "FISCAL_FAILED")
         {
             // After a device failure the sale record still exists. Hard-fail mode disables the
             // plain cancel path, so the cashier cannot re-sell the same cart as a second document.
