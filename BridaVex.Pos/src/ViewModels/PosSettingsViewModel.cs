@@ -329,7 +329,7 @@ public sealed class PosSettingsViewModel : ViewModelBase
         var settings = SettingsService.Load();
         // A port that is not a positive integer falls back to 3842, so "abc", "0" and "-5" all
         // give 3842.
-        var port = int.TryParse(ApiPort, out var p) && p > 0 ? p : 3842;
+        var port = int.TryParse(ApiPort, out var p) && p > 0 ? p : ClientNetworkHelper.DefaultPort;
         settings.ApiBaseUrl = ClientNetworkHelper.BuildBaseUrl(ApiHost, port);
         settings.CurrencyCode = string.IsNullOrWhiteSpace(CurrencyCode) ? "TRY" : CurrencyCode;
         settings.PricesIncludeVat = PricesIncludeVat;
@@ -377,7 +377,7 @@ public sealed class PosSettingsViewModel : ViewModelBase
         Busy = true;
         try
         {
-            var port = int.TryParse(ApiPort, out var p) && p > 0 ? p : 3842;
+            var port = int.TryParse(ApiPort, out var p) && p > 0 ? p : ClientNetworkHelper.DefaultPort;
             var url = ClientNetworkHelper.BuildBaseUrl(ApiHost, port);
             // A separate client probes the typed address, so the shared _api keeps its current
             // base URL until Save.
