@@ -7,7 +7,7 @@ using BridaVex.Shared.Services;
 
 namespace BridaVex.Tests;
 
-/// <summary>ERP jobs below the WPF line: the calls its view models make, against the stand-in.</summary>
+/// <summary>ERP work below the WPF line: the calls its view models make, against the stand-in.</summary>
 [Collection("stub")]
 public sealed class ErpTests(StubFixture stub)
 {
