@@ -20,7 +20,7 @@ public sealed class PosSaleTests(StubFixture stub)
         return api;
     }
 
-    /// <summary>Stores a plain sale of Kola 330 ml, as set-up for the jobs that read sales back.</summary>
+    /// <summary>Stores a plain sale of Kola 330 ml, as set-up for the tests that read sales back.</summary>
     internal static Task<CreateSaleResponse> PostKolaSale(ApiClient api, double qty, List<PaymentLine> payments,
         bool isReturn = false, double discount = 0, string? partyId = null, double lineDiscount = 0) =>
         api.PostAsync<CreateSaleResponse>("/api/v1/sales", new SaleCreateRequest
