@@ -1902,16 +1902,16 @@ public sealed class DesignerViewModel : ViewModelBase
         Checkpoint();
         // The insert position is 10% of the width and 15% of the height, at least 8 px, snapped. A
         // 300×200 px canvas gives about (30,30) before snapping.
-        var w = Snap(Math.Max(8, CanvasWidth * 0.1));
-        var h = Snap(Math.Max(8, CanvasHeight * 0.15));
+        var x = Snap(Math.Max(8, CanvasWidth * 0.1));
+        var y = Snap(Math.Max(8, CanvasHeight * 0.15));
         var field = new DesignFieldViewModel(new DesignField
         {
             Key = "",
             Label = "Serbest metin",
             StaticText = "Yeni metin",
             Kind = DesignFieldKind.Text,
-            X = w,
-            Y = h,
+            X = x,
+            Y = y,
             Width = 180,
             Height = Math.Max(24, DefaultFontSize + 10),
             FontSize = DefaultFontSize,
@@ -2277,9 +2277,9 @@ public sealed class DesignerViewModel : ViewModelBase
         try
         {
             CatalogItems.Clear();
-            foreach (var (title, meta, path) in entries)
+            foreach (var (fileName, displayName, path) in entries)
             {
-                CatalogItems.Add(new CatalogItem(title, meta, path));
+                CatalogItems.Add(new CatalogItem(fileName, displayName, path));
             }
 
             SelectedCatalogItem = prefer != null
