@@ -69,11 +69,11 @@ public static class PrintOptionsResolver
     public static LabelPrintOptions ForTemplate(string? templatePrinterProfileId, int copies = 1,
         bool showDialog = true, string? overrideProfileId = null)
     {
-        var all = AppSettingsStore.Load();
+        var settings = AppSettingsStore.Load();
         // A profile chosen in the designer takes priority over the one stored in the template.
         var pid = !string.IsNullOrWhiteSpace(overrideProfileId) ? overrideProfileId : templatePrinterProfileId;
-        var profile = Find(all, pid);
-        return ToOptions(profile, all, copies, showDialog);
+        var profile = Find(settings, pid);
+        return ToOptions(profile, settings, copies, showDialog);
     }
 
     public static void EnsureMigrated(AppSettings s)

@@ -552,13 +552,13 @@ public sealed class DesignFieldViewModel : Shared.ViewModels.ViewModelBase
                 // the value, so the preview picks the same symbology as printing.
                 if (sym == BarcodeSymbology.Auto)
                 {
-                    var tmp = new DesignField
+                    var barcodeField = new DesignField
                     {
                         Key = Key,
                         Symbology = Symbology,
                         Kind = DesignFieldKind.Barcode
                     };
-                    sym = TemplateRenderService.ResolveSymbology(tmp, val);
+                    sym = TemplateRenderService.ResolveSymbology(barcodeField, val);
                 }
                 return sym switch
                 {

@@ -1754,9 +1754,9 @@ public sealed class DesignerViewModel : ViewModelBase
         {
             var tpl = BuildTemplate();
             var data = CurrentSampleData;
-            var set = BridaVex.LabelDesigner.Services.AppSettingsStore.Load();
+            var settings = BridaVex.LabelDesigner.Services.AppSettingsStore.Load();
             // A DPI of 0 or less in settings falls back to 203.
-            var dpi = set.PrintDpi > 0 ? set.PrintDpi : 203;
+            var dpi = settings.PrintDpi > 0 ? settings.PrintDpi : 203;
 
             var bitmap = BridaVex.Shared.Services.TemplateRenderService.RenderToBitmap(tpl, data, dpi);
             var win = new BridaVex.LabelDesigner.Views.PngPreviewWindow(bitmap, tpl.WidthMm, tpl.HeightMm)

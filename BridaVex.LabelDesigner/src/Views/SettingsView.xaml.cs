@@ -138,9 +138,9 @@ public partial class SettingsView : UserControl
         // Mode tags are matched after trimming and ignoring case. An unknown or blank mode selects
         // the first item, PNG.
         mode = string.IsNullOrWhiteSpace(mode) ? "png" : mode.Trim().ToLowerInvariant();
-        foreach (var wItem in OutputModeCombo.Items)
+        foreach (var entry in OutputModeCombo.Items)
         {
-            if (wItem is ComboBoxItem ci && string.Equals(ci.Tag as string, mode, StringComparison.OrdinalIgnoreCase))
+            if (entry is ComboBoxItem ci && string.Equals(ci.Tag as string, mode, StringComparison.OrdinalIgnoreCase))
             {
                 OutputModeCombo.SelectedItem = ci;
                 return;
