@@ -2529,9 +2529,9 @@ public sealed class DesignerViewModel : ViewModelBase
             if (list.Count > 1)
             {
                 var match = list.FirstOrDefault(x =>
-                    string.Equals(x.Item2, TemplateDisplayName, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(x.Name, TemplateDisplayName, StringComparison.OrdinalIgnoreCase));
                 // A default tuple has a null id, so a null id means no match was found.
-                if (match.Item1 != null)
+                if (match.Id != null)
                 {
                     (id, name, _) = match;
                 }
