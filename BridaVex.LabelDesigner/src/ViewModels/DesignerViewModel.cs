@@ -113,7 +113,7 @@ public sealed class DesignerViewModel : ViewModelBase
         DeleteTemplateCommand = new RelayCommand(DeleteTemplate, () => SelectedCatalogItem != null || !string.IsNullOrEmpty(_currentDesignPath));
         PreviewWithProductCommand = new RelayCommand(PreviewWithProduct);
         PreviewPngCommand = new RelayCommand(PreviewPng);
-        CreateCompliantTemplateCommand = new RelayCommand(CreatePendingCompliantTemplate);
+        CreateCompliantTemplateCommand = new RelayCommand(CreateCompliantTemplate);
         AddMissingComplianceFieldCommand = new RelayCommand(AddMissingComplianceField, () => SelectedComplianceIssue?.FieldKey != null);
         RefreshComplianceCommand = new RelayCommand(RefreshCompliance);
         UndoCommand = new RelayCommand(Undo, () => _history.CanUndo);
@@ -1403,7 +1403,7 @@ public sealed class DesignerViewModel : ViewModelBase
         OnPropertyChanged(nameof(HasComplianceErrors));
     }
 
-    private void CreatePendingCompliantTemplate()
+    private void CreateCompliantTemplate()
     {
         if (IsDirty && WpfMessageBox.Show(
                 "Kaydedilmemiş değişiklikler var. Uyumlu şablon oluşturulsun mu?",
