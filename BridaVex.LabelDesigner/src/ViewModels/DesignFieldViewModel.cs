@@ -124,10 +124,10 @@ public sealed class DesignFieldViewModel : Shared.ViewModels.ViewModelBase
     public double LayoutY => IsLineField ? Math.Min(Y, Y + Height) : Y;
 
     /// <summary>WPF Canvas/Border için pozitif genişlik.</summary>
-    public double LayoutWidth => IsLineField ? Math.Max(2, Math.Abs(Width)) : Math.Max(2, Math.Abs(Width));
+    public double LayoutWidth => Math.Max(2, Math.Abs(Width));
 
     /// <summary>WPF Canvas/Border için pozitif yükseklik.</summary>
-    public double LayoutHeight => IsLineField ? Math.Max(2, Math.Abs(Height)) : Math.Max(2, Math.Abs(Height));
+    public double LayoutHeight => Math.Max(2, Math.Abs(Height));
 
     public double ContentWidth => Math.Max(1, LayoutWidth - 4);
 
