@@ -278,8 +278,8 @@ public sealed class DesignFieldViewModel : Shared.ViewModels.ViewModelBase
     /// built on every read.
     /// </summary>
     public Brush SelectionBrush => IsSelected
-        ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(245, 158, 11))
-        : new SolidColorBrush(System.Windows.Media.Color.FromRgb(59, 130, 246));
+        ? new SolidColorBrush(Color.FromRgb(245, 158, 11))
+        : new SolidColorBrush(Color.FromRgb(59, 130, 246));
 
     public bool Bold
     {
@@ -410,13 +410,13 @@ public sealed class DesignFieldViewModel : Shared.ViewModels.ViewModelBase
         }
     }
 
-    public Brush StrokeBrush => DesignColor.ToBrush(StrokeColor, System.Windows.Media.Brushes.Black);
+    public Brush StrokeBrush => DesignColor.ToBrush(StrokeColor, Brushes.Black);
 
     public Brush FillBrush
     {
         // With no fill colour the brush is transparent rather than the black fallback, so an
         // outline-only shape stays hollow.
-        get => !string.IsNullOrWhiteSpace(FillColor) ? DesignColor.ToBrush(FillColor, System.Windows.Media.Brushes.Black) : System.Windows.Media.Brushes.Transparent;
+        get => !string.IsNullOrWhiteSpace(FillColor) ? DesignColor.ToBrush(FillColor, Brushes.Black) : Brushes.Transparent;
     }
 
     public bool HasFill => !string.IsNullOrWhiteSpace(FillColor);

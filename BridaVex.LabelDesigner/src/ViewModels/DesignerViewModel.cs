@@ -51,11 +51,11 @@ public sealed class DesignerViewModel : ViewModelBase
         })
         .ToList();
 
-    public System.Collections.ObjectModel.ObservableCollection<DesignFieldViewModel> Fields { get; } = new();
+    public ObservableCollection<DesignFieldViewModel> Fields { get; } = new();
 
-    public System.Collections.ObjectModel.ObservableCollection<DataKeyOption> AvailableKeys { get; } = new();
-    public System.Collections.ObjectModel.ObservableCollection<DataKeyGroup> FieldGroups { get; } = new();
-    public System.Collections.ObjectModel.ObservableCollection<CatalogItem> CatalogItems { get; } = new();
+    public ObservableCollection<DataKeyOption> AvailableKeys { get; } = new();
+    public ObservableCollection<DataKeyGroup> FieldGroups { get; } = new();
+    public ObservableCollection<CatalogItem> CatalogItems { get; } = new();
 
     public IReadOnlyList<LabeledOption<DesignSizeUnit>> SizeUnitOptions { get; } = new[]
     {
@@ -131,17 +131,17 @@ public sealed class DesignerViewModel : ViewModelBase
         AlignTopCommand = new RelayCommand(() => Align(AlignMode.Top), () => SelectedField != null);
         AlignMiddleCommand = new RelayCommand(() => Align(AlignMode.CenterV), () => SelectedField != null);
         AlignBottomCommand = new RelayCommand(() => Align(AlignMode.Bottom), () => SelectedField != null);
-        ZoomInCommand = new RelayCommand(() => Zoom = System.Math.Min(3.0, Zoom + 0.1));
-        ZoomOutCommand = new RelayCommand(() => Zoom = System.Math.Max(0.4, Zoom - 0.1));
+        ZoomInCommand = new RelayCommand(() => Zoom = Math.Min(3.0, Zoom + 0.1));
+        ZoomOutCommand = new RelayCommand(() => Zoom = Math.Max(0.4, Zoom - 0.1));
         ZoomResetCommand = new RelayCommand(() => Zoom = 1.0);
         RotateCwCommand = new RelayCommand(() => RotateSelected(90), () => SelectedField != null);
         RotateCcwCommand = new RelayCommand(() => RotateSelected(-90), () => SelectedField != null);
-        FontOptions = new System.Collections.ObjectModel.ObservableCollection<string>(
+        FontOptions = new ObservableCollection<string>(
             System.Windows.Media.Fonts.SystemFontFamilies
                 .Select(f => f.Source)
                 .OrderBy(s => s, StringComparer.OrdinalIgnoreCase));
-        FontSizeOptions = new System.Collections.ObjectModel.ObservableCollection<double>(FontSizeHelper.SuggestedSizes());
-        BridaVex.LabelDesigner.Services.DesignFolderService.EnsureStructure();
+        FontSizeOptions = new ObservableCollection<double>(FontSizeHelper.SuggestedSizes());
+        DesignFolderService.EnsureStructure();
         RefreshPrinterProfileOptions();
         LoadTemplate(_selectedType);
     }
@@ -172,13 +172,13 @@ public sealed class DesignerViewModel : ViewModelBase
     }
 
     // ── Yazı tipi secenekleri ─────────────────────────
-    public System.Collections.ObjectModel.ObservableCollection<string> FontOptions { get; }
-    public System.Collections.ObjectModel.ObservableCollection<double> FontSizeOptions { get; }
+    public ObservableCollection<string> FontOptions { get; }
+    public ObservableCollection<double> FontSizeOptions { get; }
 
     // ── Uyumluluk ─────────────────────────────────────
-    public System.Windows.Input.ICommand CreateCompliantTemplateCommand { get; }
-    public System.Windows.Input.ICommand AddMissingComplianceFieldCommand { get; }
-    public System.Windows.Input.ICommand RefreshComplianceCommand { get; }
+    public ICommand CreateCompliantTemplateCommand { get; }
+    public ICommand AddMissingComplianceFieldCommand { get; }
+    public ICommand RefreshComplianceCommand { get; }
 
     private ComplianceIssueItem? _selectedComplianceIssue;
     public ComplianceIssueItem? SelectedComplianceIssue
@@ -235,14 +235,14 @@ public sealed class DesignerViewModel : ViewModelBase
 
     public bool HasComplianceErrors => ComplianceIssues.Any(i => i.IsError);
 
-    public System.Collections.ObjectModel.ObservableCollection<ComplianceIssueItem> ComplianceIssues { get; } = new();
+    public ObservableCollection<ComplianceIssueItem> ComplianceIssues { get; } = new();
 
     public IReadOnlyList<LabeledOption<ComplianceProfile>> ComplianceProfileOptions { get; } =
         new[]
         {
-            new LabeledOption<ComplianceProfile>(BridaVex.Shared.Models.ComplianceProfile.None, "Yok"),
-            new LabeledOption<ComplianceProfile>(BridaVex.Shared.Models.ComplianceProfile.TradePrice, "Ticaret — Fiyat"),
-            new LabeledOption<ComplianceProfile>(BridaVex.Shared.Models.ComplianceProfile.AgriculturalFood, "Tarım — Gıda"),
+            new LabeledOption<ComplianceProfile>(ComplianceProfile.None, "Yok"),
+            new LabeledOption<ComplianceProfile>(ComplianceProfile.TradePrice, "Ticaret — Fiyat"),
+            new LabeledOption<ComplianceProfile>(ComplianceProfile.AgriculturalFood, "Tarım — Gıda"),
         };
 
     private string _selectedPrinterProfileId = "";
@@ -261,7 +261,7 @@ public sealed class DesignerViewModel : ViewModelBase
         }
     }
 
-    public System.Collections.ObjectModel.ObservableCollection<LabeledOption<string>> PrinterProfileOptions { get; } = new();
+    public ObservableCollection<LabeledOption<string>> PrinterProfileOptions { get; } = new();
 
     /// <summary>
     /// Rebuilds the printer list from settings. Entry "" always comes first and means the default
@@ -270,8 +270,8 @@ public sealed class DesignerViewModel : ViewModelBase
     /// </summary>
     public void RefreshPrinterProfileOptions()
     {
-        var settings = BridaVex.LabelDesigner.Services.AppSettingsStore.Load();
-        BridaVex.LabelDesigner.Services.PrintOptionsResolver.EnsureMigrated(settings);
+        var settings = AppSettingsStore.Load();
+        PrintOptionsResolver.EnsureMigrated(settings);
         var previous = _selectedPrinterProfileId;
         PrinterProfileOptions.Clear();
         PrinterProfileOptions.Add(new LabeledOption<string>("", "Varsayılan yazıcı"));
@@ -329,7 +329,7 @@ public sealed class DesignerViewModel : ViewModelBase
 
     private async Task WarmApiStatusAsync()
     {
-        var (ok, msg) = await BridaVex.LabelDesigner.Services.ProductService.PingAsync();
+        var (ok, msg) = await ProductService.PingAsync();
         await RunOnUiAsync(() => Status = ok ? $"API: {msg}" : $"API hatası: {msg}");
         if (!ok)
         {
@@ -340,10 +340,10 @@ public sealed class DesignerViewModel : ViewModelBase
         {
             // One product is fetched as the preview sample. Any failure is ignored and the static
             // sample data is kept.
-            var search = await BridaVex.LabelDesigner.Services.ProductService.SearchAsync(null, 1);
+            var search = await ProductService.SearchAsync(null, 1);
             if (search.Items.Count > 0)
             {
-                _liveSample = BridaVex.LabelDesigner.Services.ProductService.ToLabelData(search.Items[0], null);
+                _liveSample = ProductService.ToLabelData(search.Items[0], null);
             }
         }
         catch
@@ -525,58 +525,58 @@ public sealed class DesignerViewModel : ViewModelBase
         set => SetField(ref _defaultStrokeThickness, Math.Max(0.5, value));
     }
 
-    public System.Windows.Input.ICommand SaveCommand { get; }
-    public System.Windows.Input.ICommand SaveAsCommand { get; }
-    public System.Windows.Input.ICommand OpenDesignCommand { get; }
-    public System.Windows.Input.ICommand PrintCommand { get; }
-    public System.Windows.Input.ICommand ExportZplCommand { get; }
-    public System.Windows.Input.ICommand ExportTsplCommand { get; }
-    public System.Windows.Input.ICommand ResetDefaultCommand { get; }
-    public System.Windows.Input.ICommand AddFieldCommand { get; }
-    public System.Windows.Input.ICommand InsertFreeTextCommand { get; }
-    public System.Windows.Input.ICommand BindSelectedFieldCommand { get; }
-    public System.Windows.Input.ICommand ClearBindingCommand { get; }
-    public System.Windows.Input.ICommand SetFreeTextModeCommand { get; }
-    public System.Windows.Input.ICommand SetDataBoundModeCommand { get; }
-    public System.Windows.Input.ICommand AddRectangleCommand { get; }
-    public System.Windows.Input.ICommand AddFilledRectangleCommand { get; }
-    public System.Windows.Input.ICommand AddEllipseCommand { get; }
-    public System.Windows.Input.ICommand AddLineCommand { get; }
-    public System.Windows.Input.ICommand AddTextToolCommand { get; }
-    public System.Windows.Input.ICommand AddQrToolCommand { get; }
-    public System.Windows.Input.ICommand AddImageCommand { get; }
-    public System.Windows.Input.ICommand SelectToolCommand { get; }
-    public System.Windows.Input.ICommand RemoveFieldCommand { get; }
-    public System.Windows.Input.ICommand OpenFolderCommand { get; }
-    public System.Windows.Input.ICommand SyncUploadCommand { get; }
-    public System.Windows.Input.ICommand SyncDownloadCommand { get; }
-    public System.Windows.Input.ICommand RefreshCatalogCommand { get; }
-    public System.Windows.Input.ICommand LoadCatalogCommand { get; }
-    public System.Windows.Input.ICommand NewTemplateCommand { get; }
-    public System.Windows.Input.ICommand RenameTemplateCommand { get; }
-    public System.Windows.Input.ICommand DeleteTemplateCommand { get; }
-    public System.Windows.Input.ICommand PreviewWithProductCommand { get; }
-    public System.Windows.Input.ICommand PreviewPngCommand { get; }
-    public System.Windows.Input.ICommand UndoCommand { get; }
-    public System.Windows.Input.ICommand RedoCommand { get; }
-    public System.Windows.Input.ICommand DuplicateCommand { get; }
-    public System.Windows.Input.ICommand CopyCommand { get; }
-    public System.Windows.Input.ICommand PasteCommand { get; }
-    public System.Windows.Input.ICommand BringForwardCommand { get; }
-    public System.Windows.Input.ICommand SendBackwardCommand { get; }
-    public System.Windows.Input.ICommand BringToFrontCommand { get; }
-    public System.Windows.Input.ICommand SendToBackCommand { get; }
-    public System.Windows.Input.ICommand AlignLeftCommand { get; }
-    public System.Windows.Input.ICommand AlignCenterCommand { get; }
-    public System.Windows.Input.ICommand AlignRightCommand { get; }
-    public System.Windows.Input.ICommand AlignTopCommand { get; }
-    public System.Windows.Input.ICommand AlignMiddleCommand { get; }
-    public System.Windows.Input.ICommand AlignBottomCommand { get; }
-    public System.Windows.Input.ICommand ZoomInCommand { get; }
-    public System.Windows.Input.ICommand ZoomOutCommand { get; }
-    public System.Windows.Input.ICommand ZoomResetCommand { get; }
-    public System.Windows.Input.ICommand RotateCwCommand { get; }
-    public System.Windows.Input.ICommand RotateCcwCommand { get; }
+    public ICommand SaveCommand { get; }
+    public ICommand SaveAsCommand { get; }
+    public ICommand OpenDesignCommand { get; }
+    public ICommand PrintCommand { get; }
+    public ICommand ExportZplCommand { get; }
+    public ICommand ExportTsplCommand { get; }
+    public ICommand ResetDefaultCommand { get; }
+    public ICommand AddFieldCommand { get; }
+    public ICommand InsertFreeTextCommand { get; }
+    public ICommand BindSelectedFieldCommand { get; }
+    public ICommand ClearBindingCommand { get; }
+    public ICommand SetFreeTextModeCommand { get; }
+    public ICommand SetDataBoundModeCommand { get; }
+    public ICommand AddRectangleCommand { get; }
+    public ICommand AddFilledRectangleCommand { get; }
+    public ICommand AddEllipseCommand { get; }
+    public ICommand AddLineCommand { get; }
+    public ICommand AddTextToolCommand { get; }
+    public ICommand AddQrToolCommand { get; }
+    public ICommand AddImageCommand { get; }
+    public ICommand SelectToolCommand { get; }
+    public ICommand RemoveFieldCommand { get; }
+    public ICommand OpenFolderCommand { get; }
+    public ICommand SyncUploadCommand { get; }
+    public ICommand SyncDownloadCommand { get; }
+    public ICommand RefreshCatalogCommand { get; }
+    public ICommand LoadCatalogCommand { get; }
+    public ICommand NewTemplateCommand { get; }
+    public ICommand RenameTemplateCommand { get; }
+    public ICommand DeleteTemplateCommand { get; }
+    public ICommand PreviewWithProductCommand { get; }
+    public ICommand PreviewPngCommand { get; }
+    public ICommand UndoCommand { get; }
+    public ICommand RedoCommand { get; }
+    public ICommand DuplicateCommand { get; }
+    public ICommand CopyCommand { get; }
+    public ICommand PasteCommand { get; }
+    public ICommand BringForwardCommand { get; }
+    public ICommand SendBackwardCommand { get; }
+    public ICommand BringToFrontCommand { get; }
+    public ICommand SendToBackCommand { get; }
+    public ICommand AlignLeftCommand { get; }
+    public ICommand AlignCenterCommand { get; }
+    public ICommand AlignRightCommand { get; }
+    public ICommand AlignTopCommand { get; }
+    public ICommand AlignMiddleCommand { get; }
+    public ICommand AlignBottomCommand { get; }
+    public ICommand ZoomInCommand { get; }
+    public ICommand ZoomOutCommand { get; }
+    public ICommand ZoomResetCommand { get; }
+    public ICommand RotateCwCommand { get; }
+    public ICommand RotateCcwCommand { get; }
 
     /// <summary>
     /// Switching type asks about unsaved changes. Cancel re-raises PropertyChanged so the bound
@@ -849,7 +849,7 @@ public sealed class DesignerViewModel : ViewModelBase
         set => SetField(ref _currentFileName, value);
     }
 
-    public string ReportsFolder => BridaVex.LabelDesigner.Services.DesignFolderService.Root;
+    public string ReportsFolder => DesignFolderService.Root;
 
     /// <summary>
     /// During loading or history replay this does nothing. Edits made by loaders therefore never
@@ -1193,15 +1193,15 @@ public sealed class DesignerViewModel : ViewModelBase
         _loading = true;
         try
         {
-            BridaVex.LabelDesigner.Services.DesignFolderService.EnsureStructure();
+            DesignFolderService.EnsureStructure();
             PopulateDataKeys(type);
-            var entries = BridaVex.LabelDesigner.Services.DesignFolderService.List(type);
+            var entries = DesignFolderService.List(type);
             DesignTemplate? disk = null;
             string? loadedPath = null;
             if (entries.Count > 0)
             {
                 loadedPath = entries[0].FullPath;
-                disk = BridaVex.LabelDesigner.Services.DesignFolderService.Load(loadedPath);
+                disk = DesignFolderService.Load(loadedPath);
             }
 
             var tpl = disk ?? BridaVex.Shared.Services.TemplateStorageService.CreateDefault(type);
@@ -1295,14 +1295,14 @@ public sealed class DesignerViewModel : ViewModelBase
     {
         try
         {
-            BridaVex.LabelDesigner.Services.DesignFolderService.EnsureStructure();
+            DesignFolderService.EnsureStructure();
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = BridaVex.LabelDesigner.Services.DesignFolderService.Root,
+                FileName = DesignFolderService.Root,
                 UseShellExecute = true,
             });
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Status = "Klasör açılamadı: " + ex.Message;
         }
@@ -1352,7 +1352,7 @@ public sealed class DesignerViewModel : ViewModelBase
             return true;
         }
 
-        System.Windows.MessageBox.Show(
+        MessageBox.Show(
             "Uyumluluk profili zorunlu alanları eksik. Kaydetmeden önce eksikleri tamamlayın.\n\n" +
             string.Join("\n", ComplianceIssues.Where(i => i.IsError).Select(i => "• " + i.Message)),
             "BridaVex Etiket",
@@ -1529,13 +1529,13 @@ public sealed class DesignerViewModel : ViewModelBase
         {
             var tpl = BuildTemplate();
             tpl.Name = TemplateDisplayName;
-            BridaVex.LabelDesigner.Services.DesignFolderService.Save(CurrentDesignPath, tpl);
+            DesignFolderService.Save(CurrentDesignPath, tpl);
             _currentTemplateId = tpl.Id;
             IsDirty = false;
             Status = "Kaydedildi: " + Path.GetFileName(CurrentDesignPath);
             RefreshDesignCatalog();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Status = "Kayıt hatası: " + ex.Message;
         }
@@ -1545,12 +1545,12 @@ public sealed class DesignerViewModel : ViewModelBase
     {
         var nameSeed = !string.IsNullOrEmpty(CurrentDesignPath)
             ? Path.GetFileName(CurrentDesignPath)
-            : BridaVex.LabelDesigner.Services.DesignFolderService.SanitizeFileName(
+            : DesignFolderService.SanitizeFileName(
                 string.IsNullOrWhiteSpace(TemplateDisplayName) || TemplateDisplayName == "Yeni etiket"
                     ? "etiket"
                     : TemplateDisplayName);
 
-        var dir = BridaVex.LabelDesigner.Services.DesignFolderService.FolderFor(SelectedType);
+        var dir = DesignFolderService.FolderFor(SelectedType);
         Directory.CreateDirectory(dir);
         var dialog = new SaveFileDialog
         {
@@ -1583,7 +1583,7 @@ public sealed class DesignerViewModel : ViewModelBase
                 tpl.Name = Path.GetFileNameWithoutExtension(dialog.FileName);
             }
 
-            BridaVex.LabelDesigner.Services.DesignFolderService.Save(dialog.FileName, tpl);
+            DesignFolderService.Save(dialog.FileName, tpl);
             CurrentDesignPath = dialog.FileName;
             CurrentFileName = Path.GetFileNameWithoutExtension(dialog.FileName);
             TemplateDisplayName = tpl.Name;
@@ -1592,7 +1592,7 @@ public sealed class DesignerViewModel : ViewModelBase
             Status = "Kaydedildi: " + Path.GetFileName(dialog.FileName);
             RefreshDesignCatalog();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Status = "Kayıt hatası: " + ex.Message;
         }
@@ -1613,7 +1613,7 @@ public sealed class DesignerViewModel : ViewModelBase
             }
         }
 
-        var dir = BridaVex.LabelDesigner.Services.DesignFolderService.FolderFor(SelectedType);
+        var dir = DesignFolderService.FolderFor(SelectedType);
         Directory.CreateDirectory(dir);
         var dialog = new OpenFileDialog
         {
@@ -1631,7 +1631,7 @@ public sealed class DesignerViewModel : ViewModelBase
 
     private void LoadFromPath(string path)
     {
-        var tpl = BridaVex.LabelDesigner.Services.DesignFolderService.Load(path);
+        var tpl = DesignFolderService.Load(path);
         if (tpl == null)
         {
             Status = "Dosya okunamadı";
@@ -1687,7 +1687,7 @@ public sealed class DesignerViewModel : ViewModelBase
         }
 
         var product = pick.SelectedProduct;
-        var data = BridaVex.LabelDesigner.Services.ProductService.ToLabelData(product, null);
+        var data = ProductService.ToLabelData(product, null);
         _liveSample = data;
         RefreshFieldSamples(data);
 
@@ -1699,7 +1699,7 @@ public sealed class DesignerViewModel : ViewModelBase
             var compliance = BridaVex.Shared.Compliance.ComplianceValidator.ValidatePrint(tpl, data, product.DisplayName);
             if (compliance.HasErrors)
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "Uyumluluk hataları nedeniyle yazdırılamadı:\n\n" + compliance.FormatSummary(12),
                     "BridaVex Etiket",
                     MessageBoxButton.OK,
@@ -1723,7 +1723,7 @@ public sealed class DesignerViewModel : ViewModelBase
             }
         }
 
-        var printOpts = BridaVex.LabelDesigner.Services.PrintOptionsResolver.ForTemplate(tpl.PrinterProfileId, pick.Copies, true, null);
+        var printOpts = PrintOptionsResolver.ForTemplate(tpl.PrinterProfileId, pick.Copies, true, null);
 
         if (BridaVex.Shared.Services.TemplateRenderService.Print(tpl, data, product.DisplayName, printOpts))
         {
@@ -1742,7 +1742,7 @@ public sealed class DesignerViewModel : ViewModelBase
             return;
         }
 
-        var data = BridaVex.LabelDesigner.Services.ProductService.ToLabelData(pick.SelectedProduct, null);
+        var data = ProductService.ToLabelData(pick.SelectedProduct, null);
         _liveSample = data;
         RefreshFieldSamples(data);
         Status = "Önizleme: " + pick.SelectedProduct.DisplayName;
@@ -1754,12 +1754,12 @@ public sealed class DesignerViewModel : ViewModelBase
         {
             var tpl = BuildTemplate();
             var data = CurrentSampleData;
-            var settings = BridaVex.LabelDesigner.Services.AppSettingsStore.Load();
+            var settings = AppSettingsStore.Load();
             // A DPI of 0 or less in settings falls back to 203.
             var dpi = settings.PrintDpi > 0 ? settings.PrintDpi : 203;
 
             var bitmap = BridaVex.Shared.Services.TemplateRenderService.RenderToBitmap(tpl, data, dpi);
-            var win = new BridaVex.LabelDesigner.Views.PngPreviewWindow(bitmap, tpl.WidthMm, tpl.HeightMm)
+            var win = new PngPreviewWindow(bitmap, tpl.WidthMm, tpl.HeightMm)
             {
                 Owner = WpfApplication.Current?.MainWindow,
             };
@@ -1769,7 +1769,7 @@ public sealed class DesignerViewModel : ViewModelBase
         catch (Exception ex)
         {
             Status = "PNG önizleme hatası: " + ex.Message;
-            System.Windows.MessageBox.Show(ex.Message, "PNG Önizleme Hatası", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(ex.Message, "PNG Önizleme Hatası", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -2270,8 +2270,8 @@ public sealed class DesignerViewModel : ViewModelBase
     /// </summary>
     private void RefreshDesignCatalog(string? selectPath = null)
     {
-        BridaVex.LabelDesigner.Services.DesignFolderService.EnsureStructure();
-        var entries = BridaVex.LabelDesigner.Services.DesignFolderService.List(SelectedType);
+        DesignFolderService.EnsureStructure();
+        var entries = DesignFolderService.List(SelectedType);
         var prefer = selectPath ?? CurrentDesignPath;
         _suppressCatalogLoad = true;
         try
@@ -2364,14 +2364,14 @@ public sealed class DesignerViewModel : ViewModelBase
             }
 
             // Awaiting may resume off the UI thread, so state is updated through RunOnUiAsync.
-            await BridaVex.LabelDesigner.Services.TemplateCatalogStore.SaveAsync(tpl);
+            await TemplateCatalogStore.SaveAsync(tpl);
             await RunOnUiAsync(() =>
             {
                 _currentTemplateId = tpl.Id;
                 Status = "Kataloğa kaydedildi: " + tpl.Name;
             });
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await RunOnUiAsync(() => Status = "Katalog kayıt: " + ex.Message);
         }
@@ -2439,7 +2439,7 @@ public sealed class DesignerViewModel : ViewModelBase
             return;
         }
 
-        if (!BridaVex.LabelDesigner.Services.DesignFolderService.Delete(path))
+        if (!DesignFolderService.Delete(path))
         {
             Status = "Dosya silinemedi";
             return;
@@ -2450,7 +2450,7 @@ public sealed class DesignerViewModel : ViewModelBase
             CurrentDesignPath = null;
             // A default tuple has a null FullPath, so an empty listing falls through to the built-in
             // default.
-            var next = BridaVex.LabelDesigner.Services.DesignFolderService.List(SelectedType).FirstOrDefault();
+            var next = DesignFolderService.List(SelectedType).FirstOrDefault();
             if (next.FullPath != null)
             {
                 LoadFromPath(next.FullPath);
@@ -2518,7 +2518,7 @@ public sealed class DesignerViewModel : ViewModelBase
     {
         try
         {
-            var list = await BridaVex.LabelDesigner.Services.TemplateCatalogStore.ListAsync(SelectedType);
+            var list = await TemplateCatalogStore.ListAsync(SelectedType);
             if (list.Count == 0)
             {
                 await RunOnUiAsync(() => Status = "Katalogda şablon yok — önce Kataloga kaydet");
@@ -2537,7 +2537,7 @@ public sealed class DesignerViewModel : ViewModelBase
                 }
             }
 
-            var tpl = await BridaVex.LabelDesigner.Services.TemplateCatalogStore.LoadAsync(id!);
+            var tpl = await TemplateCatalogStore.LoadAsync(id!);
             if (tpl == null)
             {
                 await RunOnUiAsync(() => Status = "Katalog şablonu bulunamadı");
@@ -2568,7 +2568,7 @@ public sealed class DesignerViewModel : ViewModelBase
                 Checkpoint();
             });
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await RunOnUiAsync(() => Status = "Katalog yükleme: " + ex.Message);
         }

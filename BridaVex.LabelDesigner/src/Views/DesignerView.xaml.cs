@@ -72,7 +72,7 @@ public partial class DesignerView : UserControl
 
     private DesignerViewModel? Vm => DataContext as DesignerViewModel;
 
-    private void FieldThumb_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+    private void FieldThumb_DragDelta(object sender, DragDeltaEventArgs e)
     {
         if (sender is not Thumb thumb || thumb.DataContext is not DesignFieldViewModel field || Vm == null) return;
         // Checkpointing before the first move lets a single undo restore the position from before
@@ -88,7 +88,7 @@ public partial class DesignerView : UserControl
         field.Y = Vm.Snap(field.Y + e.VerticalChange);
     }
 
-    private void ResizeThumb_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+    private void ResizeThumb_DragDelta(object sender, DragDeltaEventArgs e)
     {
         if (sender is not Thumb thumb || thumb.DataContext is not DesignFieldViewModel field || Vm == null) return;
         if (!_dragCheckpointTaken)

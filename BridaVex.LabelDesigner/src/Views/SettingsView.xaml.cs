@@ -204,11 +204,11 @@ public partial class SettingsView : UserControl
         // default is reassigned below.
         if (_printerItems.Count <= 1)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "En az bir yazıcı profili gerekli.",
                 "Ayarlar",
-                System.Windows.MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Information);
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
             return;
         }
 
@@ -324,8 +324,8 @@ public partial class SettingsView : UserControl
         if (isNeutral || success == null)
         {
             StatusBanner.Background = new SolidColorBrush(Color.FromRgb(0xF9, 0xFA, 0xFB));
-            StatusBanner.BorderBrush = (System.Windows.Media.Brush)FindResource("BrushEtiketLine");
-            StatusText.Foreground = (System.Windows.Media.Brush)FindResource("BrushEtiketMuted");
+            StatusBanner.BorderBrush = (Brush)FindResource("BrushEtiketLine");
+            StatusText.Foreground = (Brush)FindResource("BrushEtiketMuted");
         }
         else if (success.Value)
         {
