@@ -8,7 +8,7 @@ namespace BridaVex.Pos;
 
 public partial class App : Application
 {
-    private BridaVex.Shared.Services.AppSingleInstance? _singleInstance;
+    private AppSingleInstance? _singleInstance;
 
     /// <summary>
     /// Acquires the single-instance lock before any window or local service starts, so a second
@@ -73,7 +73,7 @@ public partial class App : Application
     /// Reports failures with a warning and keeps the POS running. ConfigureAwait(true) resumes on
     /// the UI thread so the message box can use the owner window.
     /// </summary>
-    private static async System.Threading.Tasks.Task BootstrapApiInBackgroundAsync(Window owner)
+    private static async Task BootstrapApiInBackgroundAsync(Window owner)
     {
         try
         {
@@ -104,7 +104,7 @@ public partial class App : Application
     /// </summary>
     protected override void OnExit(ExitEventArgs e)
     {
-        BridaVex.Shared.Services.AppProcessExit.ScheduleKillAfterExit(1000);
+        AppProcessExit.ScheduleKillAfterExit(1000);
         try
         {
             if (Current.MainWindow?.DataContext is MainViewModel mainViewModel)

@@ -492,7 +492,7 @@ public sealed partial class PosViewModel : ViewModelBase
     {
         if (!HasFiscalLock || Busy) return;
         var docId = _pendingFiscalDocumentId;
-        if (System.Windows.MessageBox.Show(
+        if (MessageBox.Show(
                 "ÖKC sepeti silinir ve POS sepeti temizlenir.\n\nSadece ÖKC'yi iptal edip sepete ürün eklemek istiyorsanız «Hayır» deyip «ÖKC iptal» kullanın.\n\nDevam edilsin mi?",
                 "Sepeti temizle", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.Yes)
             return;

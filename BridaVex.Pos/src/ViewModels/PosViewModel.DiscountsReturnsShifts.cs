@@ -33,7 +33,7 @@ public sealed partial class PosViewModel : ViewModelBase
         // Invariant parsing goes first, with commas turned into dots, so both "12,5" and "12.5"
         // read as 12.5. The current-culture parse is only a fallback. The value is not clamped
         // here, so anything outside 0–100 is stored as entered.
-        if (!double.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out var val)
+        if (!double.TryParse(input.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var val)
             && !double.TryParse(input, out val))
         {
             Status = "Geçersiz iskonto yüzdesi";
@@ -57,7 +57,7 @@ public sealed partial class PosViewModel : ViewModelBase
                 return;
         }
 
-        if (!double.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out var val)
+        if (!double.TryParse(input.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var val)
             && !double.TryParse(input, out val))
         {
             Status = "Geçersiz belge indirimi";
@@ -117,11 +117,11 @@ public sealed partial class PosViewModel : ViewModelBase
             // The existing cart is replaced only after the user confirms. Answering No leaves the
             // cart and the mode unchanged.
             if (Cart.Count > 0
-                && System.Windows.MessageBox.Show(OwnerWindow,
+                && MessageBox.Show(OwnerWindow,
                     "Mevcut sepet silinip iade satırları yüklenecek. Devam?",
                     "İade",
-                    System.Windows.MessageBoxButton.YesNo,
-                    System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes)
+                    MessageBoxButton.YesNo,
+                    MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
             }
@@ -200,7 +200,7 @@ public sealed partial class PosViewModel : ViewModelBase
                 }
                 if (double.TryParse(
                         input.Replace(',', '.'),
-                        System.Globalization.NumberStyles.Any,
+                        NumberStyles.Any,
                         CultureInfo.InvariantCulture,
                         out var parsed)
                     || double.TryParse(input, out parsed))
@@ -256,7 +256,7 @@ public sealed partial class PosViewModel : ViewModelBase
 
         double cash = 0;
         // An unparsable closing amount falls back to 0, and the shift is still closed.
-        if (double.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed)
+        if (double.TryParse(input.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed)
             || double.TryParse(input, out parsed))
         {
             cash = parsed;

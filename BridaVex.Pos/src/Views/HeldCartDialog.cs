@@ -157,7 +157,7 @@ public static class HeldCartDialog
             Title = title,
             Content = dock,
             Width = width,
-            MinWidth = System.Math.Min(width, 360),
+            MinWidth = Math.Min(width, 360),
             MinHeight = minHeight,
             SizeToContent = SizeToContent.Height,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
