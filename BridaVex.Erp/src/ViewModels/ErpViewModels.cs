@@ -80,7 +80,7 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
 {
     private PartyDto? _selectedParty;
     private readonly ImportExportService _importExport;
-    private System.Threading.CancellationTokenSource? _searchDebounceCts;
+    private CancellationTokenSource? _searchDebounceCts;
     private int _searchDebounceVersion;
     private int _loadVersion;
 
@@ -136,15 +136,15 @@ public sealed class PartiesViewModel : ListViewModelBase<PartyDto>
     {
         _searchDebounceCts?.Cancel();
         _searchDebounceCts?.Dispose();
-        var cts = new System.Threading.CancellationTokenSource();
+        var cts = new CancellationTokenSource();
         _searchDebounceCts = cts;
         // The version counter is a second guard beside the token: a delay that finishes just as a
         // newer keystroke arrives still sees a higher version and skips its load.
-        var version = System.Threading.Interlocked.Increment(ref _searchDebounceVersion);
+        var version = Interlocked.Increment(ref _searchDebounceVersion);
         _ = DebouncedSearchAsync(version, cts.Token);
     }
 
-    private async Task DebouncedSearchAsync(int version, System.Threading.CancellationToken token)
+    private async Task DebouncedSearchAsync(int version, CancellationToken token)
     {
         try
         {
@@ -482,7 +482,7 @@ public sealed class StockViewModel : ListViewModelBase<StockBalanceDto>
         _searchDebounceCts?.Dispose();
         var cts = new CancellationTokenSource();
         _searchDebounceCts = cts;
-        var version = System.Threading.Interlocked.Increment(ref _searchDebounceVersion);
+        var version = Interlocked.Increment(ref _searchDebounceVersion);
         _ = DebouncedFilterAsync(version, cts.Token);
     }
 
