@@ -414,7 +414,7 @@ public sealed class LicensePanelViewModel : ViewModelBase
                     : "Satın alınmalı";
 
             // Expiry is shown in local time, e.g. "Bitiş: 31.12.2025".
-            var detail = new System.Collections.Generic.List<string> { entry.Description };
+            var detail = new List<string> { entry.Description };
             if (dto?.ExpiryDate is { } exp)
                 detail.Add($"Bitiş: {exp.LocalDateTime:dd.MM.yyyy}");
 
